@@ -1,0 +1,27 @@
+/*
+ * Eighteen plan panel row kinds, numbered 0 to 17 in declared order. Reordering them changes their
+ * stored integer values.
+ */
+namespace Dratarel.SMap;
+
+public enum SMapPlanPanelRowKind
+{
+    Error,
+    Note,
+    TotalTitle,
+    Total,
+    Pending,
+    PreviewTitle,
+    Preview,
+    RouteHeader,
+    RouteTotals,
+    RouteViolation,
+    Stop,
+    EmptyRoute,
+    UnassignedHeader,
+    Job,
+    ChoicesHeader,
+    NotPlaced,
+    Choice,
+    CloseChoices,
+}

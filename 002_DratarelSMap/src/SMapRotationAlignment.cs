@@ -1,0 +1,11 @@
+/*
+ * Two alignment targets: Map is 0 and Viewport is 1.
+ */
+namespace Dratarel.SMap;
+
+/// <summary>What a rotated element's alignment follows - the map or the viewport.</summary>
+public enum SMapRotationAlignment
+{
+    Map,
+    Viewport,
+}
