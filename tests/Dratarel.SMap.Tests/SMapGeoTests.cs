@@ -1,0 +1,13 @@
+using Dratarel.SMap;
+
+namespace Dratarel.SMap.Tests;
+
+public class SMapGeoTests
+{
+    [Fact]
+    public void OneDegreeAlongTheEquatorIsTheEarthRadiusTimesPiOver180()
+    {
+        // 6371008.8 m * pi / 180 = 111195.08 m
+        Assert.Equal(111195.08, SMapGeo.Distance([0, 0], [1, 0]), 2);
+    }
+}
