@@ -117,7 +117,7 @@ internal sealed class PlanTransport
                 // callers catch one exception type.
                 throw new SMapPlanException(
                     "sMap plan editor: the token provider failed: " + e.Message,
-                    innerException: e);
+                    inner: e);
             }
             if (answer is null || string.IsNullOrEmpty(answer.Token))
                 throw new SMapPlanException("sMap plan editor: the token provider gave no token");
@@ -335,11 +335,11 @@ internal sealed class PlanTransport
             {
                 throw new SMapPlanException(
                     "sMap plan editor: no answer in time from " + url.AbsoluteUri,
-                    path: path, innerException: e);
+                    path: path, inner: e);
             }
             catch (HttpRequestException e)
             {
-                throw new SMapPlanException(e.Message, path: path, innerException: e);
+                throw new SMapPlanException(e.Message, path: path, inner: e);
             }
         }
 

@@ -11,4 +11,6 @@ public enum SMapIndoorControl
     BottomLeft,
     BottomRight,
     None,
+    /// <summary>The page places the control itself.</summary>
+    Auto,
 }

@@ -8,11 +8,6 @@ using System.Reflection;
 
 namespace Dratarel.SMap;
 
-/// <summary>
-/// The status, content type and body handed back for one page request.
-/// </summary>
-public sealed record SMapPageAnswer(int Status, string ContentType, byte[] Body);
-
 /// <summary>The embedded surface the view navigates itself to.</summary>
 /// <remarks>
 /// <para>

@@ -526,7 +526,7 @@ public sealed class SMapPlanEditor : IDisposable {
         // An explicit freeze list, even an empty one, replaces the lock-based default. The default
         // takes only locked stops that are on a route of a refined vehicle.
         var frozen = freeze?.ToList()
-            ?? lockedIds.Where(id => SMapPlanEditing.Find(e.Routes, id) is { Vehicle: var vehicle } && (vehiclesList is null || vehiclesList.Contains(vehicle))).ToList();
+            ?? lockedIds.Where(id => SMapPlanEditing.Find(e.Routes, id) is { VehicleId: var vehicle } && (vehiclesList is null || vehiclesList.Contains(vehicle))).ToList();
         var locked = frozen;
         if (locked.Count > 0) {
             extra["freeze"] = PlanJson.Strings(locked);
@@ -1131,8 +1131,8 @@ public sealed class SMapPlanEditor : IDisposable {
             }
             Snapshot?.Invoke(this, new SMapPlanSnapshotEventArgs(
                 "opened", id,
-                ExpiresAt: PlanJson.Str(created.Data?["expires_at"]),
-                Node: PlanJson.Str(created.Data?["node"]))
+                expiresAt: PlanJson.Str(created.Data?["expires_at"]),
+                node: PlanJson.Str(created.Data?["node"]))
             { Path = created.Path });
             return id;
         } catch (Exception e) when (e is SMapPlanException or OperationCanceledException) {
@@ -1140,7 +1140,7 @@ public sealed class SMapPlanEditor : IDisposable {
             matrixRetryAt = Options.Now() + SnapshotRetry;
             if (!IsDestroyed) {
                 Snapshot?.Invoke(this, new SMapPlanSnapshotEventArgs(
-                    "failed", null, Error: e as SMapPlanException
+                    "failed", null, exception: e as SMapPlanException
                     ?? new SMapPlanException(e.Message, 0, null, null, null, null, e)));
             }
             return null;
@@ -1210,7 +1210,7 @@ public sealed class SMapPlanEditor : IDisposable {
             : TryResequence(e.Routes, drop.VehicleId, drop.Stops);
 
         static List<SMapPlanRoute>? TryResequence(
-            List<SMapPlanRoute> routes, string vehicleId, List<string> stops) {
+            List<SMapPlanRoute> routes, string vehicleId, IReadOnlyList<string> stops) {
             try {
                 return SMapPlanEditing.ApplyResequence(routes, vehicleId, stops);
             } catch (SMapPlanException) {

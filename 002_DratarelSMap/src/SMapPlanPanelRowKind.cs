@@ -4,6 +4,10 @@
  */
 namespace Dratarel.SMap;
 
+/// <remarks>
+/// Members take implicit values from 0 in declared order, so inserting or reordering renumbers
+/// every later kind.
+/// </remarks>
 public enum SMapPlanPanelRowKind
 {
     Error,

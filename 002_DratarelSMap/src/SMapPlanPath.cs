@@ -3,6 +3,9 @@
  */
 namespace Dratarel.SMap;
 
+/// <remarks>
+/// Fast is 0, so an unset SMapPlanPath means Fast, not Standard.
+/// </remarks>
 public enum SMapPlanPath
 {
     Fast,

@@ -8,33 +8,47 @@ using System;
 
 namespace Dratarel.SMap;
 
-/// <summary>
-/// Cesta pro standardní rastrové clienty.
-/// </summary>
+/// <summary>URLs of the node's raster surfaces — the XYZ template, the per-style TileJSON and
+/// the WMTS GetCapabilities document.</summary>
 public static class SMapRasterUrl
 {
-    /// <summary>
-    /// XYZ PNG. Jazyk, token i API klíč jdou do query.
-    /// </summary>
-    public static string Build(Uri node, string style, string? language = null, bool retina = false, string? apiKey = null, string? token = null) {
-        var normalized = SMapStyleName.Normalize(style);
-        var query = SMapStyleUrl.Query(language, token, apiKey);
-        // The doubled braces leave literal {z}/{x}/{y} placeholders for the client to fill. Retina
-        // puts @2x before .png, giving for example .../{z}/{x}/{y}@2x.png?...
-        return $"{SMapNodeSelector.Trim(node)}/v1/raster/{normalized}/{{z}}/{{x}}/{{y}}{(retina ? "@2x" : "")}.png{(query.Length > 0 ? "?" + query : "")}";
+    /// <summary>The XYZ template with the {z}/{x}/{y} placeholders left literal (plus @2x for
+    /// retina); an unknown style is a SMapException, never an empty template.</summary>
+    public static string Build(
+        Uri node,
+        string style,
+        string? language = null,
+        bool retina = false,
+        string? apiKey = null,
+        string? token = null)
+    {
+        string name = SMapStyleName.Normalize(style);
+        string trail = SMapStyleUrl.Query(language, token, apiKey);
+        // The double braces give literal {z}/{x}/{y} in the template, e.g.
+        // <node>/v1/raster/dark/{z}/{x}/{y}@2x.png?lang=en.
+        return $"{SMapNodeSelector.Trim(node)}/v1/raster/{name}/{{z}}/{{x}}/{{y}}{(retina ? "@2x" : "")}.png" +
+               (trail.Length > 0 ? "?" + trail : "");
     }
 
-    public static Uri TileJson(Uri node, string style, string? language = null, string? apiKey = null, string? token = null) {
-        var normalized = SMapStyleName.Normalize(style);
-        var query = SMapStyleUrl.Query(language, token, apiKey);
-        return new Uri($"{SMapNodeSelector.Trim(node)}/v1/raster/{normalized}.json{(query.Length > 0 ? "?" + query : "")}");
+    /// <summary>The per-style TileJSON of the same renderer; the <c>token</c> parameter travels
+    /// too.</summary>
+    public static Uri TileJson(Uri node, string style, string? language = null,
+        string? apiKey = null, string? token = null)
+    {
+        string name = SMapStyleName.Normalize(style);
+        string trail = SMapStyleUrl.Query(language, token, apiKey);
+        return new Uri(
+            $"{SMapNodeSelector.Trim(node)}/v1/raster/{name}.json" + (trail.Length > 0 ? "?" + trail : ""));
     }
 
-    /// <summary>WMTS GetCapabilities.</summary>
-    public static Uri WmtsCapabilities(Uri node, string? apiKey = null, string? token = null) {
-        var query = SMapStyleUrl.Query(null, token, apiKey);
-        // SERVICE and REQUEST already open the query, so any extra keys are joined with & rather
-        // than ?.
-        return new Uri($"{SMapNodeSelector.Trim(node)}/v1/raster/wmts?SERVICE=WMTS&REQUEST=GetCapabilities{(query.Length > 0 ? "&" + query : "")}");
+    /// <summary>The WMTS GetCapabilities URL, with the token and key parameters appended when
+    /// given.</summary>
+    public static Uri WmtsCapabilities(Uri node, string? apiKey = null, string? token = null)
+    {
+        string trail = SMapStyleUrl.Query(null, token, apiKey);
+        // The URL already has a query string, so extra parameters are joined with '&' rather than
+        // '?'.
+        return new Uri($"{SMapNodeSelector.Trim(node)}/v1/raster/wmts?SERVICE=WMTS&REQUEST=GetCapabilities" +
+                       (trail.Length > 0 ? "&" + trail : ""));
     }
 }

@@ -8,6 +8,9 @@ namespace Dratarel.SMap;
 public static class SMapSlots
 {
     /// <summary>The stack slot as the page names it (<c>bottom</c>, <c>roads</c>, <c>labels</c>, <c>top</c>); throws when it is not a slot.</summary>
+    /// <remarks>
+    /// These names are the config keys that Parse accepts back; the two switches must stay in step.
+    /// </remarks>
     public static string Name(this SMapSlot slot) => slot switch
     {
         SMapSlot.Bottom => "bottom",
@@ -18,7 +21,7 @@ public static class SMapSlots
     };
 
     /// <summary><see cref="Name"/> the other way round; <c>null</c> for anything that is not one.</summary>
-    public static SMapSlot? Parse(string name) => name switch
+    public static SMapSlot? Parse(string? name) => name switch
     {
         "bottom" => SMapSlot.Bottom,
         "roads" => SMapSlot.Roads,

@@ -4,6 +4,9 @@
 namespace Dratarel.SMap;
 
 /// <summary>The named basemap styles.</summary>
+/// <remarks>
+/// Light is first with value 0, so a default SMapStyle is Light.
+/// </remarks>
 public enum SMapStyle
 {
     Light,

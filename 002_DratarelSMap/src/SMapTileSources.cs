@@ -332,7 +332,7 @@ public static class SMapTileSources
         }
         catch (Exception e) when (e is ArgumentException or System.Text.Json.JsonException)
         {
-            throw new SMapException(SMapErrorKind.Format, e.Message, cause: e);
+            throw new SMapException(SMapErrorKind.Format, e.Message, inner: e);
         }
         // Checked after the manifest because the archive name comes from it, falling back to
         // "patch.pmtiles".

@@ -52,6 +52,9 @@ public enum SMapToolKind
 
     /// <summary>The scale bar.</summary>
     Scale,
+
+    /// <summary>The button that centres the map on the user's place.</summary>
+    Locate,
 }
 
 /// <summary>

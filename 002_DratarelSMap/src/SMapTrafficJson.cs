@@ -116,10 +116,10 @@ internal static class SMapTrafficJson
         // 'available' is tri-state and is null when it is missing or not a boolean. Shown and open
         // fall back to false instead.
         return new SMapTrafficState(
-            available: m["available"] is JsonValue a && a.GetValueKind() is JsonValueKind.True or JsonValueKind.False ? a.GetValue<bool>() : (bool?)null,
-            shown: Bool(m["shown"]),
-            groups: GroupsOf(m["groups"]),
-            open: Bool(m["open"]));
+            Available: m["available"] is JsonValue a && a.GetValueKind() is JsonValueKind.True or JsonValueKind.False ? a.GetValue<bool>() : (bool?)null,
+            Shown: Bool(m["shown"]),
+            Groups: GroupsOf(m["groups"]),
+            Open: Bool(m["open"]));
     }
 
     /// <summary>The state a 'trafficChange' event carries.</summary>
@@ -153,10 +153,10 @@ internal static class SMapTrafficJson
         SMapTrafficSource s = m["source"] is JsonObject so
             ? new SMapTrafficSource(Text(so["code"]) ?? "", Text(so["name"]) ?? "") : null;
         return new SMapTrafficFeature(
-            id: IdOf(m["id"]) ?? asked,
-            feed: Text(m["feed"]), group: Text(m["group"]) ?? "", subtype: Text(m["subtype"]),
-            title: Text(m["title"]), description: Text(m["description"]), image: Text(m["image"]),
-            media: Text(m["media"]), source: s, attribution: Text(m["attribution"]));
+            Id: IdOf(m["id"]) ?? asked,
+            Feed: Text(m["feed"]), Group: Text(m["group"]) ?? "", Subtype: Text(m["subtype"]),
+            Title: Text(m["title"]), Description: Text(m["description"]), Image: Text(m["image"]),
+            Media: Text(m["media"]), Source: s, Attribution: Text(m["attribution"]));
     }
 
     /// <summary>Whole and within double precision exactly, read from a JSON number's own token (not through a double,

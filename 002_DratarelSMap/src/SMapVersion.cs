@@ -5,8 +5,10 @@
 namespace Dratarel.SMap;
 
 /// <summary>The library's version as <c>major.minor.build</c>.</summary>
+/// <remarks>The version of this package, derived from the assembly version.</remarks>
 public static class SMapVersion
 {
+    /// <summary>The bare semantic version, e.g. "1.5.2".</summary>
     public static string Current { get; }
 
     static SMapVersion()

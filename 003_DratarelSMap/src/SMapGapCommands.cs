@@ -235,7 +235,7 @@ internal static class SMapGapCommands
 
     internal static void Markers(SMapMarkerOptions o, JsonObject options, Dictionary<string, Func<JsonObject, JsonNode?>> values)
     {
-        Common(options, values, null, null, PointLook, o.HoverState, o.OnHover != null,
+        Common<SMapPointLook>(options, values, null, null, PointLook, o.HoverState, o.OnHover != null,
             o.OnDoubleClick != null, o.OnContextMenu != null, o.Popup, null);
     }
 
@@ -349,7 +349,7 @@ internal static class SMapGapCommands
     internal static SMapUnavailableReason? Reason(string? r) => r switch
     {
         "forbidden" => SMapUnavailableReason.Forbidden,
-        "unreachable" => SMapUnavailableReason.NetworkUnavailable,
+        "unreachable" => SMapUnavailableReason.Unreachable,
         "unsupported" => SMapUnavailableReason.Unsupported,
         _ => null,
     };
@@ -405,7 +405,7 @@ internal static class SMapGapCommands
         // The header must start with "data:" and end in ";base64" just before the first comma;
         // anything else throws. A bad base64 payload throws FormatException from Convert.
         if (!url.StartsWith("data:", StringComparison.Ordinal) || i < 0 || !url.AsSpan(0, i).EndsWith(";base64", StringComparison.Ordinal))
-            throw new SMapException(SMapErrorKind.Unknown, "the map's picture is not a data URL");
+            throw new SMapException(SMapErrorKind.Format, "the map's picture is not a data URL");
         return Convert.FromBase64String(url[(i + 1)..]);
     }
 

@@ -137,7 +137,7 @@ internal static class SMapNativeCommands
     /// A constant is inlined. Otherwise the options point at the prefixed property, which only
     /// exists if a matching Reader value was computed under the same name.
     /// </summary>
-    internal static JsonNode? Value<T>(SMapFeatureValue<T> v, string name, T fallback) =>
+    internal static JsonNode? Value<T>(SMapFeatureValue<T> v, string name, T fallback = default!) =>
         v.IsConstant ? JsonValue.Create(v.Read([], fallback)) : new JsonObject { ["property"] = Prefix + name };
 
     /// <summary>
@@ -160,7 +160,7 @@ internal static class SMapNativeCommands
         options["tooltipOptions"] = tooltipOptions;
     }
 
-    internal static Dictionary<string, Func<JsonObject, JsonNode?>> LayerValues(SMapTooltip? tooltip, SMapDragOptions? drag)
+    internal static Dictionary<string, Func<JsonObject, JsonNode?>> LayerValues(SMapTooltip? tooltip, SMapDragOptions? drag = null)
     {
         var values = new Dictionary<string, Func<JsonObject, JsonNode?>>(StringComparer.Ordinal);
         if (tooltip is not null)
@@ -256,8 +256,8 @@ internal static class SMapNativeCommands
     };
 
     /// <summary>
-    /// TopRight and every unlisted value, including Off, map to "top-right". The callers must
-    /// handle Off themselves.
+    /// TopRight and every unlisted value, including None, map to "top-right". The callers must
+    /// handle None themselves.
     /// </summary>
     internal static string Corner(SMapToolPosition p) => p switch
     {
@@ -462,7 +462,7 @@ internal static class SMapNativeCommands
             ["modes"] = new JsonArray([.. o.Modes.Select(m => (JsonNode?)m.ToString().ToLowerInvariant())]),
             ["snap"] = o.Snap,
             ["color"] = o.Color,
-            ["toolbar"] = o.Toolbar is not { } pos || pos == SMapToolPosition.Off ? false : Corner(pos),
+            ["toolbar"] = o.Toolbar is not { } pos || pos == SMapToolPosition.None ? false : Corner(pos),
         };
         if (o.Labels is not null)
         {

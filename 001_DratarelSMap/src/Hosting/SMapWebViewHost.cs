@@ -534,7 +534,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         if (SetNativeData(id, data)) return;
         if (!definitions.TryGetValue(id, out var def))
         {
-            if (!log.Has(id)) throw new SMapException(SMapErrorKind.UnknownLayer, "no layer " + id);
+            if (!log.Has(id)) throw new SMapException(SMapErrorKind.NoLayer, "no layer " + id);
             var logged = data.ToFeatureCollection();
             SMapCommands.Literal(logged);
             // A logged layer's new data goes through Invoke, so the call log keeps it and a
@@ -805,7 +805,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     }
 
     void ISMapPlanSurface.RaiseError(Exception error) =>
-        RaiseError(error as SMapException ?? new(SMapErrorKind.Argument, error.Message, null, 0, error));
+        RaiseError(error as SMapException ?? new(SMapErrorKind.InvalidArgument, error.Message, null, 0, error));
 
     /// <summary>A call by name, kept in the call log so a restart repeats it.
     /// With <paramref name="report"/>, a failure the page answers with is raised as an error.</summary>
@@ -830,7 +830,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         try { await answer; }
         catch (SMapException e) when (e.Kind != SMapErrorKind.NotReady)
         {
-            RaiseError(new(SMapErrorKind.Runtime, e.Message));
+            RaiseError(new(SMapErrorKind.Script, e.Message));
         }
         catch (SMapException) { }       // the page restarted: the replay asks again
     }
@@ -890,7 +890,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         // The id is read from the layer JSON itself. A missing or non-string id fails before
         // anything is logged.
         var id = layer["id"] is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
-        if (string.IsNullOrEmpty(id)) throw new SMapException(SMapErrorKind.Argument, "a style layer needs an id");
+        if (string.IsNullOrEmpty(id)) throw new SMapException(SMapErrorKind.InvalidArgument, "a style layer needs an id");
         // A null position becomes a default SMapLayerPosition.
         Invoke("addStyleLayer", SMapInteropCommands.Args(layer, (position ?? new SMapLayerPosition()).ToJson()), id);
     }
@@ -949,7 +949,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         // first; anything that is not then an object is reported as an unknown layer.
         var answer = await AskAsync("toGeoJSON", SMapInteropCommands.Args(Str(Id(layerId))));
         if (answer is JsonValue v && v.TryGetValue<string>(out var text)) answer = JsonNode.Parse(text);
-        return answer as JsonObject ?? throw new SMapException(SMapErrorKind.UnknownLayer, "no layer " + layerId);
+        return answer as JsonObject ?? throw new SMapException(SMapErrorKind.NoLayer, "no layer " + layerId);
     }
 
     internal async Task<string> ToKmlAsync(string layerId)
@@ -957,7 +957,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         // An answer that is not a JSON string value is reported as an unknown layer.
         if (await AskAsync("toKML", SMapInteropCommands.Args(Str(Id(layerId)))) is not JsonValue v
             || !v.TryGetValue<string>(out var kml))
-            throw new SMapException(SMapErrorKind.UnknownLayer, "no layer " + layerId);
+            throw new SMapException(SMapErrorKind.NoLayer, "no layer " + layerId);
         return kml;
     }
 
@@ -966,7 +966,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         // Converts over HTTP through SMapConvertClient rather than through the page, so it needs a
         // started host but not a ready page. The options parameter hides the field, hence
         // this.options for the key and the handler.
-        if (options.Format is null) throw new SMapException(SMapErrorKind.Argument, "ConvertAsync needs a Format");
+        if (options.Format is null) throw new SMapException(SMapErrorKind.InvalidArgument, "ConvertAsync needs a Format");
         if (Nodes is null) throw new SMapException(SMapErrorKind.NotReady, "the map has not started yet");
         return await new SMapConvertClient(Nodes, this.options.ApiKey, Tokens, this.options.HttpHandler)
             .ConvertAsync(body, options.Format, options.Lat, options.Lng, default);
@@ -987,7 +987,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         // The page may answer with a JSON string or with an object; a string is parsed before the
         // check.
         if (answer is JsonValue v && v.TryGetValue<string>(out var text)) answer = JsonNode.Parse(text);
-        return answer as JsonObject ?? throw new SMapException(SMapErrorKind.Protocol, "the page did not describe its layers");
+        return answer as JsonObject ?? throw new SMapException(SMapErrorKind.Page, "the page did not describe its layers");
     }
 
     internal void LoadLayers(JsonObject json)
@@ -1116,7 +1116,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
                 var url = Text(message["url"]);
                 // A missing status reads as 0.
                 var status = (int)Number(message["status"]);
-                RaiseError(new(SMapErrorKind.Runtime, Text(message["message"]) ?? "error", url, status));
+                RaiseError(new(SMapErrorKind.Script, Text(message["message"]) ?? "error", url, status));
                 // A style that would not load before the page was ready: try another node.
                 if (!pageReady && url is not null && url.Contains("/v1/styles/", StringComparison.Ordinal)) StyleFailed();
                 break;
@@ -1639,7 +1639,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
 
     /// <summary>A picture of the map, as the page renders it.</summary>
     internal async Task<byte[]> ExportAsync(SMapExportOptions o) =>
-        SMapGapCommands.DataUrlBytes(Text(await AskAsync("toDataURL", SMapInteropCommands.Args(SMapGapCommands.ExportOptions(o)))) ?? throw new SMapException(SMapErrorKind.Runtime, "the map gave no picture"));
+        SMapGapCommands.DataUrlBytes(Text(await AskAsync("toDataURL", SMapInteropCommands.Args(SMapGapCommands.ExportOptions(o)))) ?? throw new SMapException(SMapErrorKind.Script, "the map gave no picture"));
 
     internal void AddSearchTool(string id, SMapSearchOptions o, string label, SMapToolPosition position)
     {
@@ -1671,7 +1671,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         }
         catch (Exception e) when (e is not OutOfMemoryException)
         {
-            RaiseError(e as SMapException ?? new(SMapErrorKind.Argument, "a search failed: " + e.Message, null, 0, e));
+            RaiseError(e as SMapException ?? new(SMapErrorKind.InvalidArgument, "a search failed: " + e.Message, null, 0, e));
             reply["error"] = e.Message;
         }
         SendNow(reply);
@@ -1759,7 +1759,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         {
             // A handler that throws is reported through Error instead of escaping into the message
             // handler.
-            RaiseError(new(SMapErrorKind.Argument, "a layer handler failed: " + e2.Message, null, 0, e2));
+            RaiseError(new(SMapErrorKind.InvalidArgument, "a layer handler failed: " + e2.Message, null, 0, e2));
         }
     }
 
@@ -1790,7 +1790,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     }
 
     private void HookEvents() => events.ListenerFailed += x =>
-        RaiseError(new(SMapErrorKind.Argument, "an event listener failed: " + x.Message, null, 0, x));
+        RaiseError(new(SMapErrorKind.InvalidArgument, "an event listener failed: " + x.Message, null, 0, x));
 
     internal event Action<SMapMarker> MarkerTapped;
 
@@ -2209,7 +2209,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         // Tiles from those two providers are refused here and must go through SetGoogleBase. Null
         // clears the imagery and is sent as null.
         if (b is not null && b.Tiles.Any(SMapNativeCommands.IsGoogleOrBing))
-            throw new SMapException(SMapErrorKind.Argument, "Google and Bing tiles are read only through SetGoogleBase");
+            throw new SMapException(SMapErrorKind.InvalidArgument, "Google and Bing tiles are read only through SetGoogleBase");
         imagery = b;
         SendNow(new JsonObject
         {
@@ -2222,7 +2222,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     {
         // Terrain with no tiles is refused; null clears it and is sent as null.
         if (t is not null && t.Tiles.Count == 0)
-            throw new SMapException(SMapErrorKind.Argument, "terrain needs tiles");
+            throw new SMapException(SMapErrorKind.InvalidArgument, "terrain needs tiles");
         terrain = t;
         SendNow(new JsonObject
         {
@@ -2235,7 +2235,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     {
         // A value with neither a session nor tiles is refused. Null clears it and is sent as null.
         if (g is not null && g.Session is null && g.Tiles is null)
-            throw new SMapException(SMapErrorKind.Argument, "Google needs a session or tiles");
+            throw new SMapException(SMapErrorKind.InvalidArgument, "Google needs a session or tiles");
         google = g;
         SendNow(new JsonObject
         {
@@ -2486,7 +2486,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
             }
             catch (Exception e) when (e is not OutOfMemoryException)
             {
-                RaiseError(new(SMapErrorKind.Runtime, "a painted tile failed: " + e.Message));
+                RaiseError(new(SMapErrorKind.Script, "a painted tile failed: " + e.Message));
             }
         }
         // An answer goes back whether or not a tile was painted; png stays empty for an unknown
@@ -2514,7 +2514,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
             offlineInUse = options.OfflineRegion;
             return;
         }
-        RaiseError(new(SMapErrorKind.Argument, "the offline region \"" + options.OfflineRegion + "\" is not on this computer or has expired"));
+        RaiseError(new(SMapErrorKind.InvalidArgument, "the offline region \"" + options.OfflineRegion + "\" is not on this computer or has expired"));
     }
 
     internal async Task<bool> UseOfflineRegionAsync(string id)
@@ -2905,7 +2905,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
                 // A layer whose command now fails is reported and skipped; the other layers still
                 // replay.
                 try { command = TileCommand(id, entry); }
-                catch (ArgumentException e) { RaiseError(new(SMapErrorKind.Argument, e.Message)); continue; }
+                catch (ArgumentException e) { RaiseError(new(SMapErrorKind.InvalidArgument, e.Message)); continue; }
                 Send(command);
                 if (entry.Filter is not null) Send(SMapTileLayersJson.SetFilter(id, entry.Filter));
                 if (entry.Hidden) Send(SMapCommands.SetVisible(id, false));

@@ -179,7 +179,7 @@ namespace Dratarel.SMap.WinForms
             try { bytes = await ImageClient.GetByteArrayAsync(url); }
             catch (HttpRequestException e)
             {
-                throw new SMapException(SMapErrorKind.Request,
+                throw new SMapException(SMapErrorKind.Http,
                     "the image could not be read: " + e.Message, url.AbsoluteUri, 0, e);
             }
             await host.AddImageAsync(id, bytes, options);
@@ -366,7 +366,7 @@ namespace Dratarel.SMap.WinForms
                 // A failed tool registration is reported through Error while the panel stays
                 // placed; toolId stays null so the returned handle owns no tool.
                 try { AddTool(wt, (Control)pan, pan.Model.Title); toolId = wt; }
-                catch (ArgumentException e) { host.RaiseError(new SMapException(SMapErrorKind.Options, e.Message, null, 0, e)); }
+                catch (ArgumentException e) { host.RaiseError(new SMapException(SMapErrorKind.InvalidArgument, e.Message, null, 0, e)); }
             }
             var hld = new SMapPlanEditing(this, eng, lay, pan, toolId);
             // The plan is loaded after the layer and panel exist so both see the first plan.

@@ -439,12 +439,12 @@ namespace Dratarel.SMap.WinForms
             {
                 // A missing runtime is reported through Error rather than thrown, because OnLoad
                 // is async void and an escaping exception would end the process.
-                host.RaiseError(new SMapException(SMapErrorKind.WebViewUnavailable,
+                host.RaiseError(new SMapException(SMapErrorKind.WebView,
                     "the WebView2 Runtime is not installed", null, 0, e));
             }
             catch (Exception e) when (e is not SMapException and not OutOfMemoryException)
             {
-                host.RaiseError(new SMapException(SMapErrorKind.WebViewUnavailable,
+                host.RaiseError(new SMapException(SMapErrorKind.WebView,
                     "the web view could not be started: " + e.Message, null, 0, e));
             }
         }

@@ -102,12 +102,12 @@ public class SMapView : ContentControl, IDisposable
         {
             // A missing runtime gets its own message, because the general catch below would only
             // repeat the exception text.
-            host.RaiseError(new SMapException(SMapErrorKind.WebViewFailed,
+            host.RaiseError(new SMapException(SMapErrorKind.WebView,
                 "the WebView2 Runtime is not installed", null, 0, ex));
         }
         catch (Exception ex) when (ex is not SMapException and not OutOfMemoryException)
         {
-            host.RaiseError(new SMapException(SMapErrorKind.WebViewFailed,
+            host.RaiseError(new SMapException(SMapErrorKind.WebView,
                 "the web view could not be started: " + ex.Message, null, 0, ex));
         }
     }
@@ -668,7 +668,7 @@ public class SMapView : ContentControl, IDisposable
             {
                 // A taken id is reported through Error instead of thrown. The editor and its panel
                 // remain in use without a toggle.
-                host.RaiseError(new SMapException(SMapErrorKind.BadArgument, ex.Message, null, 0, ex));
+                host.RaiseError(new SMapException(SMapErrorKind.InvalidArgument, ex.Message, null, 0, ex));
             }
         }
 
@@ -755,10 +755,10 @@ public class SMapView : ContentControl, IDisposable
     {
         ArgumentNullException.ThrowIfNull(url);
         byte[] png;
-        // Only HTTP failures become DataUnreadable errors, with the address attached. The bytes
+        // Only HTTP failures become Http errors, with the address attached. The bytes
         // are passed on as they are, without checking that they are PNG.
         try { png = await ImageClient.GetByteArrayAsync(url); }
-        catch (HttpRequestException ex) { throw new SMapException(SMapErrorKind.DataUnreadable,
+        catch (HttpRequestException ex) { throw new SMapException(SMapErrorKind.Http,
             "the image could not be read: " + ex.Message, url.AbsoluteUri, 0, ex); }
         await host.AddImageAsync(id, png, options);
     }
