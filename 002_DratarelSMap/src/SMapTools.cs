@@ -140,7 +140,7 @@ public sealed class SMapToolRegistry
         string Id,
         string Label,
         SMapToolPosition Position,
-        SMapToolKind? Kind,
+        SMapToolKind? Kind = null,
         IReadOnlyList<string>? Layers = null)
     {
         /// <summary>The page kind the tool is drawn by, or <c>null</c> to use <see cref="Kind"/>.</summary>

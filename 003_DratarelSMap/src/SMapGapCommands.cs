@@ -283,7 +283,7 @@ internal static class SMapGapCommands
         return fit;
     }
 
-    internal static JsonObject CameraOptions(SMapCameraOptions o, TimeSpan? duration)
+    internal static JsonObject CameraOptions(SMapCameraOptions o, TimeSpan? duration = null)
     {
         var camera = new JsonObject();
         if (o.Center is { } c) camera["center"] = LngLat(c);
@@ -293,6 +293,12 @@ internal static class SMapGapCommands
         if (duration != null) camera["duration"] = duration.Value.TotalMilliseconds;
         return camera;
     }
+
+    /// <summary>The frame-rate cap the page is sent: null or anything below 1 is no cap, 0.</summary>
+    internal static int MaxFps(int? fps) => fps is > 0 ? fps.Value : 0;
+
+    /// <summary>Whether the page says it kept what it was sent; anything but true is no.</summary>
+    internal static bool ReadKept(JsonNode? answer) => answer is JsonValue v && v.TryGetValue<bool>(out var kept) && kept;
 
     // The easing, sampled along the flight: the engine follows it between the two ends.
     internal static JsonArray? Easing(Func<double, double>? easing)

@@ -434,7 +434,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
             Pitch = restartCamera?.Pitch ?? options.Pitch,
             CooperativeGestures = options.CooperativeGestures,
             UnavailableNotice = options.UnavailableNotice,
-            Renderer = renderer == SMapRenderer.SWebGL ||
+            Renderer = renderer == SMapRenderer.SRender ||
                 Environment.GetEnvironmentVariable("SMAP_TEST_RENDERER") == "srender" ? "srender" : null,
             Indoor = options.Indoor == SMapIndoorMode.Public ? "public" : null,
             IndoorUrl = options.IndoorUrl?.ToString(),
@@ -1055,7 +1055,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
             case "ready":
                 // Renderer is SWebGL when the page reports the "srender" engine, and the default
                 // otherwise.
-                Renderer = Text(message["engine"]) == "srender" ? SMapRenderer.SWebGL : default;
+                Renderer = Text(message["engine"]) == "srender" ? SMapRenderer.SRender : default;
                 pageReady = true;
                 failuresInRow = 0;
                 // Replay runs before pageReadyNow completes. Since its continuations run
@@ -2939,7 +2939,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
             && info.Region.Layers.Contains(name))
             file = SMapOfflineServer.LayerTilesUrl(region, name);
         return SMapTileLayersJson.Add(id, e.Options, SMapPage.ImageUrl, IsAppImage, file,
-            TileClicksWanted?.Invoke() ?? false);
+            TileClicksWanted?.Invoke() ?? false, false);
     }
     #endregion
     #region traffic - drawn by the page, its state remembered here

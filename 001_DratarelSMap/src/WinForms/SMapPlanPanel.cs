@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Windows.Forms;
 using System.ComponentModel;
 using System.Globalization;
 using Dratarel.SMap;
@@ -305,7 +307,7 @@ public sealed class SMapPlanPanel : UserControl
                 view = Line([this.Caption(m.Note ?? "")]);
                 break;
 
-            case SMapPlanPanelRowKind.Totals:
+            case SMapPlanPanelRowKind.TotalTitle:
                 view = Line([this.Caption(m.TotalTitle, bold: true)]);
                 break;
 
@@ -313,7 +315,7 @@ public sealed class SMapPlanPanel : UserControl
                 view = Line([this.Caption(m.Pending ?? "", grey)]);
                 break;
 
-            case SMapPlanPanelRowKind.CurrentTotal:
+            case SMapPlanPanelRowKind.Total:
                 view = this.Value(m.Totals[row.A]);
                 break;
 
@@ -321,13 +323,13 @@ public sealed class SMapPlanPanel : UserControl
                 view = Line([this.Caption(m.PreviewTitle, grey)]);
                 break;
 
-            case SMapPlanPanelRowKind.PreviewTotal:
+            case SMapPlanPanelRowKind.Preview:
                 // A preview row can only be reached with a preview present; the empty fallback
                 // only satisfies the null check.
                 view = this.Value((m.Preview ?? [])[row.A]);
                 break;
 
-            case SMapPlanPanelRowKind.Vehicle:
+            case SMapPlanPanelRowKind.RouteHeader:
             {
                 var route = m.Routes[row.A];
                 var swatch = new Panel
@@ -340,18 +342,18 @@ public sealed class SMapPlanPanel : UserControl
                 break;
             }
 
-            case SMapPlanPanelRowKind.Totals2:
+            case SMapPlanPanelRowKind.RouteTotals:
             {
                 var route = m.Routes[row.A];
                 view = Line([this.Caption(string.Join(" · ", route.Totals.Select(t => t.Label + " " + t.Value)), grey)]);
                 break;
             }
 
-            case SMapPlanPanelRowKind.Problem:
+            case SMapPlanPanelRowKind.RouteViolation:
                 view = Line([this.Caption(m.Routes[row.A].Violations[row.B], red)]);
                 break;
 
-            case SMapPlanPanelRowKind.Empty:
+            case SMapPlanPanelRowKind.EmptyRoute:
                 view = Line([this.Caption(m.Routes[row.A].EmptyText, grey)]);
                 break;
 
@@ -400,7 +402,7 @@ public sealed class SMapPlanPanel : UserControl
                 break;
             }
 
-            case SMapPlanPanelRowKind.Unassigned:
+            case SMapPlanPanelRowKind.UnassignedHeader:
                 view = Line([this.Caption(m.UnassignedTitle, bold: true)]);
                 break;
 
@@ -413,7 +415,7 @@ public sealed class SMapPlanPanel : UserControl
                 break;
             }
 
-            case SMapPlanPanelRowKind.ChoiceTitle:
+            case SMapPlanPanelRowKind.ChoicesHeader:
                 view = Line([this.Caption(m.Choices[row.A].Title, bold: true)]);
                 break;
 

@@ -358,9 +358,9 @@ namespace Dratarel.SMap.WinForms
                 if (paO.Language == null) paO.Language = MapLanguage;
                 if (paO.Colors == null) paO.Colors = plL.Colors;
                 pan = new SMapPlanPanel(eng, paO);
-                // MiddleRight is not a corner the layout handles, so a panel asking for it is
+                // None is not a corner the layout handles, so a panel asking for it is
                 // placed top left instead.
-                PlacePlanPanel(pan, paO.Position == SMapToolPosition.MiddleRight ? SMapToolPosition.TopLeft : paO.Position,
+                PlacePlanPanel(pan, paO.Position == SMapToolPosition.None ? SMapToolPosition.TopLeft : paO.Position,
                     paO.Width, paO.Height);
                 var wt = paO.ToolId ?? plL.Id + "-editor";
                 // A failed tool registration is reported through Error while the panel stays

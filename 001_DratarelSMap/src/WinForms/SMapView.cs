@@ -151,7 +151,7 @@ namespace Dratarel.SMap.WinForms
                     w = Math.Max(1, Math.Min(w, ClientSize.Width - 2 * inset));
                 if (ClientSize.Height > 0)
                     h = Math.Max(1, Math.Min(h, ClientSize.Height - 2 * inset));
-                // MiddleRight and any other non-east corner fall to the left edge, and non-south
+                // None and any other non-east corner fall to the left edge, and non-south
                 // corners to the top.
                 int x = east ? ClientSize.Width - w - inset : inset;
                 int y = south ? ClientSize.Height - h - inset : inset;
@@ -397,7 +397,7 @@ namespace Dratarel.SMap.WinForms
         public void AddTool(string id, IReadOnlyList<string> layers, string label = null)
         {
             ArgumentNullException.ThrowIfNull(layers);
-            host.AddTool(new SMapToolRegistry.Entry(id, label ?? id, SMapToolPosition.MiddleRight,
+            host.AddTool(new SMapToolRegistry.Entry(id, label ?? id, SMapToolPosition.None,
                                                     null, new List<string>(layers)), null);
         }
 
@@ -409,7 +409,7 @@ namespace Dratarel.SMap.WinForms
         {
             ArgumentNullException.ThrowIfNull(view);
             host.AddTool(
-                new SMapToolRegistry.Entry(id, label ?? id, SMapToolPosition.MiddleRight, null, null),
+                new SMapToolRegistry.Entry(id, label ?? id, SMapToolPosition.None, null, null),
                 visible => view.Visible = visible);
         }
 

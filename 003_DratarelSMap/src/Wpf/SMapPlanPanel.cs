@@ -211,14 +211,14 @@ public sealed class SMapPlanPanel : UserControl
         var grey = SystemColors.GrayTextBrush;
         switch (row.Kind)
         {
-            case SMapPlanPanelRowKind.Notice:
+            case SMapPlanPanelRowKind.Error:
                 // The error notice offers a close button that clears the editor's error.
                 view = Line(new UIElement[] { Label(m.Error ?? "", small: true, color: red) }, new UIElement[] { ActionButton(m.CloseTitle, Editor.ClearError) });
                 break;
-            case SMapPlanPanelRowKind.Clamped:
+            case SMapPlanPanelRowKind.Note:
                 view = Line(new UIElement[] { Label(m.Note ?? "") }, null);
                 break;
-            case SMapPlanPanelRowKind.HeaderTotals:
+            case SMapPlanPanelRowKind.TotalTitle:
                 view = Line(new UIElement[] { Label(m.TotalTitle, small: false, bold: true) });
                 break;
             case SMapPlanPanelRowKind.Pending:
@@ -227,10 +227,10 @@ public sealed class SMapPlanPanel : UserControl
             case SMapPlanPanelRowKind.Total:
                 view = (FrameworkElement)Value(m.Totals[row.A]);
                 break;
-            case SMapPlanPanelRowKind.Preview:
+            case SMapPlanPanelRowKind.PreviewTitle:
                 view = Line(new UIElement[] { Label(m.PreviewTitle, small: true, color: grey) });
                 break;
-            case SMapPlanPanelRowKind.PreviewTotal:
+            case SMapPlanPanelRowKind.Preview:
                 // A missing preview is treated as an empty list of totals.
                 view = (FrameworkElement)Value((m.Preview ?? Array.Empty<SMapPlanPanelModel.Total>())[row.A]);
                 break;
@@ -245,10 +245,10 @@ public sealed class SMapPlanPanel : UserControl
                 // The route totals are joined into a single line, for example "a 1 · b 2".
                 view = Line(new UIElement[] { Label(string.Join(" · ", m.Routes[row.A].Totals.Select(t => t.Label + " " + t.Value)), small: true, color: grey) });
                 break;
-            case SMapPlanPanelRowKind.Violation:
+            case SMapPlanPanelRowKind.RouteViolation:
                 view = Line(new UIElement[] { Label(m.Routes[row.A].Violations[row.B], small: true, color: red) });
                 break;
-            case SMapPlanPanelRowKind.RouteEmpty:
+            case SMapPlanPanelRowKind.EmptyRoute:
                 view = Line(new UIElement[] { Label(m.Routes[row.A].EmptyText, small: true, color: grey) });
                 break;
             case SMapPlanPanelRowKind.Stop:
@@ -291,13 +291,13 @@ public sealed class SMapPlanPanel : UserControl
             case SMapPlanPanelRowKind.UnassignedHeader:
                 view = Line(new UIElement[] { Label(m.UnassignedTitle, small: false, bold: true) });
                 break;
-            case SMapPlanPanelRowKind.Unassigned:
+            case SMapPlanPanelRowKind.Job:
             {
                 var job = m.Unassigned[row.A];
                 view = Line(new UIElement[] { Label(job.Id) }, new UIElement[] { ActionButton(job.PlaceTitle, () => SMapPlanPanelLayout.Act(Editor.InsertAsync(job.Id))) });
                 break;
             }
-            case SMapPlanPanelRowKind.Choices:
+            case SMapPlanPanelRowKind.ChoicesHeader:
                 view = Line(new UIElement[] { Label(m.Choices[row.A].Title, small: false, bold: true) });
                 break;
             case SMapPlanPanelRowKind.NotPlaced:

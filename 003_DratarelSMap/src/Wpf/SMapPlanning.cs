@@ -5,19 +5,6 @@ using Dratarel.SMap.Hosting;
 
 namespace Dratarel.SMap.Wpf
 {
-    public sealed class SMapPlanLayer
-    {
-        private readonly SMapPlanBinding binding;
-
-        internal SMapPlanLayer(SMapPlanBinding binding) { this.binding = binding; }
-
-        public SMapPlanEditor Editor => binding.Editor;
-        public SMapPlanLayerOptions Options => binding.Options;
-        public IReadOnlyList<string> LayerIds => binding.LayerIds;
-        public SMapPlanFeatures Features() => binding.Features();
-        public void Remove() => binding.Remove();
-    }
-
     public sealed class SMapPlanEditing : IDisposable
     {
         private readonly SMapView map;

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using System.Text.Json.Nodes;
 using Dratarel.SMap.Hosting;
 
-namespace Dratarel.SMap.Wpf
+namespace Dratarel.SMap
 {
     public sealed class SMapDrawTool
     {
