@@ -43,12 +43,13 @@ public static class SMapNodeServer
         var builder = WebApplication.CreateSlimBuilder(args);
         builder.Logging.ClearProviders();
         var app = builder.Build();
-        var archive = new Lazy<SMapPmtiles?>(() => File.Exists(Path.Combine(settings.Data, "region.pmtiles")) ? new SMapPmtiles(Path.Combine(settings.Data, "region.pmtiles")) : null);
+        // Read afresh on each request, so the data can change while the node runs.
+        SMapPmtiles? Source() => File.Exists(Path.Combine(settings.Data, "region.pmtiles")) ? new SMapPmtiles(Path.Combine(settings.Data, "region.pmtiles")) : null;
         Area Box(IQueryCollection q)
         {
             var b = q["bbox"].ToString().Split(',').Select(s => double.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             int Zoom(string name, int fallback) => int.TryParse(q[name], out var z) ? z : fallback;
-            return new(b[0], b[1], b[2], b[3], Zoom("minzoom", 0), Zoom("maxzoom", archive.Value?.Head.MaxZoom ?? 14));
+            return new(b[0], b[1], b[2], b[3], Zoom("minzoom", 0), Zoom("maxzoom", Source()?.Head.MaxZoom ?? 14));
         }
         string Self(HttpContext c) => c.Request.Scheme + "://" + c.Request.Host;
 
@@ -78,17 +79,137 @@ public static class SMapNodeServer
         {
             var box = Box(c.Request.Query);
             long tiles = 0, bytes = 0;
+            var archive = Source();
             foreach (var (z, x, y) in box.Tiles())
             {
                 tiles++;
-                bytes += archive.Value?.Tile(z, x, y)?.Length ?? 0;
+                bytes += archive?.Tile(z, x, y)?.Length ?? 0;
             }
             return Results.Json(new JsonObject
             {
                 ["tiles"] = tiles, ["bytes"] = bytes, ["max_bytes"] = MaxBytes, ["fits"] = bytes <= MaxBytes, ["allowed"] = true,
             });
         });
+        // A box as a region file: a tar of manifest.json, style.json and region.pmtiles. Each
+        // version served is kept under versions/, so a later patch can start from it.
+        app.MapGet("/v1/offline/region", (HttpContext c) =>
+        {
+            var (version, archiveBytes, count) = Region(Box(c.Request.Query));
+            var tar = Tar(new()
+            {
+                ["manifest.json"] = Manifest(version, count, c.Request.Query["lang"]),
+                ["style.json"] = RegionStyle(),
+                ["region.pmtiles"] = archiveBytes,
+            });
+            return Results.Bytes(tar, "application/x-tar", entityTag: new Microsoft.Net.Http.Headers.EntityTagHeaderValue("\"" + version + "\""), enableRangeProcessing: true);
+        });
+
+        // A patch from a version served before: 204 when nothing changed, 409 when that version is unknown.
+        app.MapGet("/v1/offline/patch", (HttpContext c) =>
+        {
+            var q = c.Request.Query;
+            var (version, _, count) = Region(Box(q));
+            string from = q["from"].ToString(), styleHash = Hash(RegionStyle());
+            if (from == version && q["style_hash"] == styleHash) return Results.StatusCode(204);
+            var old = Path.Combine(settings.Data, "versions", from + ".pmtiles");
+            if (!File.Exists(old)) return Results.Json(new JsonObject { ["code"] = "full_required", ["message"] = "full_required" }, statusCode: 409);
+            Dictionary<ulong, byte[]> before = Contents(old), now = Contents(Path.Combine(settings.Data, "versions", version + ".pmtiles"));
+            var changed = new SortedDictionary<ulong, byte[]>(now.Where(t => !before.TryGetValue(t.Key, out var b) || !b.AsSpan().SequenceEqual(t.Value)).ToDictionary());
+            var removed = new JsonArray([.. before.Keys.Where(id => !now.ContainsKey(id)).Order().Select(id => (JsonNode)new JsonArray(id, 1))]);
+            var manifest = JsonNode.Parse(Manifest(version, count, q["lang"]))!.AsObject();
+            manifest["kind"] = "patch";
+            manifest["from_version"] = from;
+            manifest["removed"] = removed;
+            manifest["archive_file"] = "patch.pmtiles";
+            return Results.Bytes(Tar(new()
+            {
+                ["manifest.json"] = Encoding.UTF8.GetBytes(manifest.ToJsonString()),
+                ["style.json"] = RegionStyle(),
+                ["patch.pmtiles"] = Pack(changed, Source()!.Head),
+            }), "application/x-tar");
+        });
         return app;
+
+        (string Version, byte[] Archive, long Tiles) Region(Area box)
+        {
+            var source = Source() ?? throw new BadHttpRequestException("the node holds no tiles", 404);
+            var tiles = new SortedDictionary<ulong, byte[]>();
+            foreach (var (z, x, y) in box.Tiles())
+                if (source.Tile(z, x, y) is { } bytes) tiles[SMapPmtiles.TileId(z, (ulong)x, (ulong)y)] = bytes;
+            var packed = Pack(tiles, source.Head);
+            var version = Hash(packed);
+            var kept = Path.Combine(settings.Data, "versions", version + ".pmtiles");
+            Directory.CreateDirectory(Path.GetDirectoryName(kept)!);
+            if (!File.Exists(kept)) File.WriteAllBytes(kept, packed);
+            return (version, packed, tiles.Count);
+        }
+
+        byte[] Manifest(string version, long tiles, string? language) => Encoding.UTF8.GetBytes(new JsonObject
+        {
+            ["archive_version"] = version, ["style_hash"] = Hash(RegionStyle()), ["tiles"] = tiles, ["valid_days"] = 30, ["lang"] = language,
+        }.ToJsonString());
+
+        // The node's style with its vector sources read from the region's own archive.
+        byte[] RegionStyle()
+        {
+            var style = JsonNode.Parse(File.ReadAllText(Path.Combine(settings.Data, "style.json")))!.AsObject();
+            foreach (var (_, source) in style["sources"]?.AsObject() ?? [])
+                if (source?["type"]?.ToString() == "vector") source["url"] = "pmtiles://" + SMapOfflineFiles.Placeholder + "/region.pmtiles";
+            return Encoding.UTF8.GetBytes(style.ToJsonString());
+        }
+    }
+
+    static string Hash(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes))[..16];
+
+    /// <summary>Every tile of an archive, by tile id.</summary>
+    static Dictionary<ulong, byte[]> Contents(string file)
+    {
+        var bytes = File.ReadAllBytes(file);
+        var read = SMapPmtilesPatch.Reader(bytes);
+        var archive = SMapPmtilesPatch.Read(read);
+        return archive.Entries.ToDictionary(e => e.TileId, e => read(archive.DataOffset + e.Offset, (int)e.Length));
+    }
+
+    /// <summary>A PMTiles v3 archive of the tiles, laid out as SMapPmtilesPatch lays out a patched one.</summary>
+    static byte[] Pack(SortedDictionary<ulong, byte[]> tiles, SMapPmtiles.Header head)
+    {
+        var entries = new List<SMapPmtilesPatch.Entry>();
+        var data = new MemoryStream();
+        foreach (var (id, bytes) in tiles)
+        {
+            entries.Add(new(id, data.Length, bytes.Length, 1));
+            data.Write(bytes);
+        }
+        var (root, leaves) = SMapPmtilesPatch.Directories(entries, 2);
+        var header = new byte[127];
+        Encoding.ASCII.GetBytes("PMTiles").CopyTo(header, 0);
+        header[7] = 3;
+        void Put(int at, long value) => System.Buffers.Binary.BinaryPrimitives.WriteUInt64LittleEndian(header.AsSpan(at), (ulong)value);
+        Put(8, 127);
+        Put(16, root.Length);
+        Put(24, 127 + root.Length);
+        Put(40, 127 + root.Length);
+        Put(48, leaves.Length);
+        Put(56, 127 + root.Length + leaves.Length);
+        Put(64, data.Length);
+        Put(72, entries.Count);
+        Put(80, entries.Count);
+        Put(88, entries.Count);
+        header[97] = 2;
+        header[98] = 1;
+        header[99] = head.TileType;
+        header[100] = (byte)head.MinZoom;
+        header[101] = (byte)head.MaxZoom;
+        return [.. header, .. root, .. leaves, .. data.ToArray()];
+    }
+
+    static byte[] Tar(Dictionary<string, byte[]> files)
+    {
+        var output = new MemoryStream();
+        using (var writer = new System.Formats.Tar.TarWriter(output, leaveOpen: true))
+            foreach (var (name, bytes) in files)
+                writer.WriteEntry(new System.Formats.Tar.UstarTarEntry(System.Formats.Tar.TarEntryType.RegularFile, name) { DataStream = new MemoryStream(bytes), ModificationTime = DateTimeOffset.UnixEpoch });
+        return output.ToArray();
     }
 
     /// <summary>The largest region file a box may make.</summary>

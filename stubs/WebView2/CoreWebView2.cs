@@ -69,6 +69,9 @@ public sealed class CoreWebView2
     /// <summary>What the host posted to the page, in order.</summary>
     public List<string> Posted { get; } = [];
 
+    /// <summary>Whether a page that loads says it is ready at once; off, a caller posts the page's messages first.</summary>
+    public bool AutoReady { get; set; } = true;
+
     /// <summary>The page's answer to the last navigation: status and body.</summary>
     public (int Status, string Body)? Page { get; private set; }
 
@@ -100,7 +103,7 @@ public sealed class CoreWebView2
         Source = uri;
         var page = Fetch(uri);
         Page = page is null ? null : (page.StatusCode, new StreamReader(page.Content).ReadToEnd());
-        if (Page is { Status: 200 }) PostPageMessage("""{"type":"ready"}""");
+        if (Page is { Status: 200 } && AutoReady) PostPageMessage("""{"type":"ready"}""");
     }
 
     /// <summary>Asks the host's resource handler for a URL under a filter, as the page's fetch would.</summary>

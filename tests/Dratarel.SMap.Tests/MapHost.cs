@@ -6,7 +6,7 @@ namespace Dratarel.SMap.Tests;
 /// <summary>A map host started on the WebView2 stand-in, as the controls start it.</summary>
 internal static class MapHost
 {
-    internal static async Task<(SMapWebViewHost Host, CoreWebView2 Page)> StartAsync(SMapOptions? options = null)
+    internal static async Task<(SMapWebViewHost Host, CoreWebView2 Page)> StartAsync(SMapOptions? options = null, bool ready = true)
     {
         var folder = Directory.CreateTempSubdirectory("smap-").FullName;
         var environment = await SMapWebViewEnvironment.GetAsync(folder);
@@ -14,8 +14,9 @@ internal static class MapHost
         options ??= new SMapOptions { BaseUrl = new Uri("http://127.0.0.1:9"), Token = "t", Nearest = false };
         options.OfflineDirectory ??= Path.Combine(folder, "offline");
         var host = new SMapWebViewHost { Options = options };
+        page.AutoReady = ready;
         await host.StartAsync(page);
-        await host.ReadyTask.WaitAsync(TimeSpan.FromSeconds(10));
+        if (ready) await host.ReadyTask.WaitAsync(TimeSpan.FromSeconds(10));
         return (host, page);
     }
 }
