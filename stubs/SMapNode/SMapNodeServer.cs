@@ -90,6 +90,8 @@ public static class SMapNodeServer
                 ["tiles"] = tiles, ["bytes"] = bytes, ["max_bytes"] = MaxBytes, ["fits"] = bytes <= MaxBytes, ["allowed"] = true,
             });
         });
+        SMapNodePlan.Map(app);
+
         // A box as a region file: a tar of manifest.json, style.json and region.pmtiles. Each
         // version served is kept under versions/, so a later patch can start from it.
         app.MapGet("/v1/offline/region", (HttpContext c) =>
