@@ -92,6 +92,37 @@ public static class SMapNodeServer
         });
         SMapNodePlan.Map(app);
 
+        // Reads CSV (a header with lat and lng or lon, each other column a property) and GeoJSON;
+        // the other formats the SDK names are refused.
+        app.MapPost("/v1/convert", async (HttpRequest r) =>
+        {
+            var text = await new StreamReader(r.Body).ReadToEndAsync();
+            switch (r.Query["from"].ToString())
+            {
+                case "geojson":
+                    return JsonNode.Parse(text) is JsonObject { } fc && fc["type"]?.ToString() == "FeatureCollection"
+                        ? Results.Json(fc) : Results.Json(new JsonObject { ["error"] = "not a FeatureCollection" }, statusCode: 422);
+                case "csv":
+                    var rows = text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(l => l.Split(',')).ToList();
+                    int lat = Array.IndexOf(rows[0], "lat"), lng = Math.Max(Array.IndexOf(rows[0], "lng"), Array.IndexOf(rows[0], "lon"));
+                    if (lat < 0 || lng < 0) return Results.Json(new JsonObject { ["error"] = "the CSV has no lat and lng columns" }, statusCode: 422);
+                    double N(string s) => double.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
+                    return Results.Json(new JsonObject
+                    {
+                        ["type"] = "FeatureCollection",
+                        ["features"] = new JsonArray([.. rows.Skip(1).Select(row => (JsonNode)new JsonObject
+                        {
+                            ["type"] = "Feature",
+                            ["geometry"] = new JsonObject { ["type"] = "Point", ["coordinates"] = new JsonArray(N(row[lng]), N(row[lat])) },
+                            ["properties"] = new JsonObject(rows[0].Select((name, i) => (name, i)).Where(c => c.i != lat && c.i != lng)
+                                .Select(c => KeyValuePair.Create(c.name, (JsonNode?)row[c.i]))),
+                        })]),
+                    });
+                default:
+                    return Results.Json(new JsonObject { ["error"] = "this node reads csv and geojson" }, statusCode: 422);
+            }
+        });
+
         // A box as a region file: a tar of manifest.json, style.json and region.pmtiles. Each
         // version served is kept under versions/, so a later patch can start from it.
         app.MapGet("/v1/offline/region", (HttpContext c) =>

@@ -66,6 +66,9 @@ public sealed class CoreWebView2
     /// <summary>The commands the host ran in the page, in order.</summary>
     public List<JsonObject> Commands { get; } = [];
 
+    /// <summary>What the page answers to a command, as JSON; null answers null.</summary>
+    public Func<JsonObject, string?>? Answer { get; set; }
+
     /// <summary>What the host posted to the page, in order.</summary>
     public List<string> Posted { get; } = [];
 
@@ -121,8 +124,9 @@ public sealed class CoreWebView2
         if (!run.Success) return Task.FromResult(new CoreWebView2ExecuteScriptResult(true, "null", null));
         try
         {
-            Commands.Add((JsonObject)JsonNode.Parse(JsonSerializer.Deserialize<string>(run.Groups[1].Value)!)!);
-            return Task.FromResult(new CoreWebView2ExecuteScriptResult(true, "null", null));
+            var command = (JsonObject)JsonNode.Parse(JsonSerializer.Deserialize<string>(run.Groups[1].Value)!)!;
+            Commands.Add(command);
+            return Task.FromResult(new CoreWebView2ExecuteScriptResult(true, Answer?.Invoke(command) ?? "null", null));
         }
         catch (Exception e) when (e is JsonException or InvalidCastException)
         {
