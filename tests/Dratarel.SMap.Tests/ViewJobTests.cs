@@ -119,6 +119,13 @@ public class ViewJobTests
         page.PostPageMessage($$$"""{"type":"draw","tool":"{{{tool.Id}}}","kind":"created","features":{"type":"FeatureCollection","features":[{"type":"Feature","id":"p1"}]}}""");
         Assert.Equal("created", drawn!.Type);
         Assert.Equal("p1", (string?)tool.GetAll()["features"]![0]!["id"]);
+
+        // The tool registry: a tool the page hides is hidden in the states and in the caller's own view.
+        var shown = true;
+        host.AddTool(new SMapToolRegistry.Entry("zoom", "Zoom", SMapToolPosition.TopLeft, SMapToolKind.Zoom), visible => shown = visible);
+        page.PostPageMessage("""{"type":"toolsChange","hidden":["zoom"],"changed":"zoom"}""");
+        Assert.Equal([new SMapToolState("zoom", "Zoom", false)], host.Tools());
+        Assert.False(shown);
     }
 
     [Fact]
