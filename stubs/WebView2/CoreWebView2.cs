@@ -15,16 +15,12 @@ namespace Microsoft.Web.WebView2.Core;
 
 public enum CoreWebView2WebResourceContext { All }
 
-public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive, FrameRenderProcessExited }
+public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive }
 
 public sealed class CoreWebView2Environment
 {
-    private CoreWebView2Environment(string? userDataFolder) => UserDataFolder = userDataFolder;
-
-    public string? UserDataFolder { get; }
-
     public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null) =>
-        Task.FromResult(new CoreWebView2Environment(userDataFolder));
+        Task.FromResult(new CoreWebView2Environment());
 
     /// <summary>A web view of this environment; the real runtime hands it out through a controller.</summary>
     public Task<CoreWebView2Controller> CreateCoreWebView2ControllerAsync(IntPtr parentWindow) =>
@@ -139,17 +135,6 @@ public sealed class CoreWebView2
     /// <summary>A message from the page now shown, as window.chrome.webview.postMessage sends it.</summary>
     public void PostPageMessage(string json) =>
         WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(Source, json));
-
-    /// <summary>The page asks for a new window, as a link with a target would.</summary>
-    public bool OpenWindow(string uri)
-    {
-        var e = new CoreWebView2NewWindowRequestedEventArgs(uri);
-        NewWindowRequested?.Invoke(this, e);
-        return e.Handled;
-    }
-
-    /// <summary>A browser or render process ends.</summary>
-    public void Fail(CoreWebView2ProcessFailedKind kind) => ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs(kind));
 }
 
 public sealed class CoreWebView2ExecuteScriptResult(bool succeeded, string resultAsJson, CoreWebView2ScriptException? exception)
