@@ -19,4 +19,11 @@ internal static class MapHost
         if (ready) await host.ReadyTask.WaitAsync(TimeSpan.FromSeconds(10));
         return (host, page);
     }
+
+    /// <summary>Waits up to five seconds for what the host does after an await of its own.</summary>
+    internal static async Task WaitFor(Func<bool> done)
+    {
+        for (var i = 0; i < 100 && !done(); i++) await Task.Delay(50);
+        Assert.True(done());
+    }
 }

@@ -127,16 +127,10 @@ public class OfflineTests
         var options = new SMapOptions { BaseUrl = node.Url, Nearest = false, ApiKey = Node.Key, OfflineDirectory = offline.Directory, Store = new SMapMemoryStore() };
         var (host, page) = await MapHost.StartAsync(options, ready: false);
         page.PostPageMessage($$"""{"type":"error","message":"style","status":404,"url":"{{node.Url}}v1/styles/light"}""");
-        await WaitFor(() => page.DocumentScripts.Any(s => s.Contains("/offline/prague/")));
+        await MapHost.WaitFor(() => page.DocumentScripts.Any(s => s.Contains("/offline/prague/")));
         page.PostPageMessage("""{"type":"ready"}""");
         Assert.True(host.IsReady);
         Assert.Equal(tiles[(2, 2, 1)], page.Fetch(SMapOfflineServer.BaseUrl("prague") + "/tiles/2/2/1")!.Content.ReadAllBytes());
-    }
-
-    static async Task WaitFor(Func<bool> done)
-    {
-        for (var i = 0; i < 100 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
     }
 }
 

@@ -20,4 +20,14 @@ public class SMapWebViewHostTests
         page.PostPageMessage("""{"type":"tap","id":"shops","lat":50.1,"lng":14.4,"properties":{}}""");
         Assert.Equal(new SMapLatLng(50.1, 14.4), tappedAt);
     }
+
+    [Fact]
+    public async Task APageAskingForATokenGetsAFreshOne()
+    {
+        var options = new SMapOptions { BaseUrl = new Uri("http://127.0.0.1:9"), Nearest = false, Token = "first", GetToken = () => Task.FromResult<string?>("fresh") };
+        var (_, page) = await MapHost.StartAsync(options);
+        page.PostPageMessage("""{"type":"token","id":3}""");
+        await MapHost.WaitFor(() => page.Posted.Count > 0);
+        Assert.Equal("""{"type":"token","id":3,"token":"fresh"}""", page.Posted.Single());
+    }
 }
