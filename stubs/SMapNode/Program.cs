@@ -2,5 +2,5 @@
 using Dratarel.SMap.Node;
 
 var settings = SMapNodeSettings.FromArgs(args);
-var app = SMapNodeServer.Create(settings);
+var app = SMapNodeServer.Create(settings, args);
 app.Run();
