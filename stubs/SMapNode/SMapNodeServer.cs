@@ -141,12 +141,12 @@ public static class SMapNodeServer
         app.MapGet("/v1/offline/patch", (HttpContext c) =>
         {
             var q = c.Request.Query;
-            var (version, _, count) = Region(Box(q));
+            var (version, current, count) = Region(Box(q));
             string from = q["from"].ToString(), styleHash = Hash(RegionStyle());
             if (from == version && q["style_hash"] == styleHash) return Results.StatusCode(204);
             var old = Path.Combine(settings.Data, "versions", from + ".pmtiles");
             if (!File.Exists(old)) return Results.Json(new JsonObject { ["code"] = "full_required", ["message"] = "full_required" }, statusCode: 409);
-            Dictionary<ulong, byte[]> before = Contents(old), now = Contents(Path.Combine(settings.Data, "versions", version + ".pmtiles"));
+            Dictionary<ulong, byte[]> before = Contents(File.ReadAllBytes(old)), now = Contents(current);
             var changed = new SortedDictionary<ulong, byte[]>(now.Where(t => !before.TryGetValue(t.Key, out var b) || !b.AsSpan().SequenceEqual(t.Value)).ToDictionary());
             var removed = new JsonArray([.. before.Keys.Where(id => !now.ContainsKey(id)).Order().Select(id => (JsonNode)new JsonArray(id, 1))]);
             var manifest = JsonNode.Parse(Manifest(version, count, q["lang"]))!.AsObject();
@@ -195,9 +195,8 @@ public static class SMapNodeServer
     static string Hash(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes))[..16];
 
     /// <summary>Every tile of an archive, by tile id.</summary>
-    static Dictionary<ulong, byte[]> Contents(string file)
+    static Dictionary<ulong, byte[]> Contents(byte[] bytes)
     {
-        var bytes = File.ReadAllBytes(file);
         var read = SMapPmtilesPatch.Reader(bytes);
         var archive = SMapPmtilesPatch.Read(read);
         return archive.Entries.ToDictionary(e => e.TileId, e => read(archive.DataOffset + e.Offset, (int)e.Length));
