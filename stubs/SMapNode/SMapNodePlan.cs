@@ -121,9 +121,9 @@ internal static class SMapNodePlan
             points.AddRange(stops.Select(s => places.GetValueOrDefault(s)));
             if (end is not null) points.Add(end);
             var legs = new List<double>();
+            // A leg with an unknown end counts 0, so leg i always ends at stop i.
             for (int i = 1; i < points.Count; i++)
-                if (points[i - 1] is { } a && points[i] is { } b) legs.Add(SMapGeo.Distance(a, b));
-                else if (i > 1 || points[0] is not null) legs.Add(0);
+                legs.Add(points[i - 1] is { } a && points[i] is { } b ? SMapGeo.Distance(a, b) : 0);
             return legs;
         }
 
@@ -194,7 +194,7 @@ internal static class SMapNodePlan
                 var shown = new JsonArray();
                 for (int i = 0; i < stops.Count; i++)
                 {
-                    driven += i < legs.Count ? legs[i] : 0;
+                    driven += legs[i];
                     var stop = new JsonObject { ["id"] = stops[i], ["type"] = "job", ["reachable"] = true };
                     if (departed is { } d) stop["arrival"] = d.UtcDateTime.AddSeconds(Math.Round(driven / Speed)).ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture);
                     shown.Add(stop);
