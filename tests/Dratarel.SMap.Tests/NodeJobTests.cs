@@ -2,13 +2,7 @@ namespace Dratarel.SMap.Tests;
 
 public class NodeJobTests
 {
-    static readonly SMapOfflineRegion Region = new("prague", new SMapBounds(14.3, 50.0, 14.5, 50.1), 0, 3);
-
-    static SMapOptions Options(Uri node) => new()
-    {
-        BaseUrl = node, Nearest = false, Store = new SMapMemoryStore(),
-        OfflineDirectory = Directory.CreateTempSubdirectory("smap-offline-").FullName,
-    };
+    static readonly SMapOfflineRegion Region = OfflineTests.Region;
 
     [Fact]
     public async Task TokensAreFetchedCachedRefreshedBeforeExpiryAndARefusedOneIsAnError()
@@ -18,7 +12,7 @@ public class NodeJobTests
         var expires = DateTimeOffset.UtcNow.AddHours(1);
         Task<string?> Fetch() { fetched++; return Task.FromResult<string?>(Node.Jwt(expires)); }
 
-        var options = Options(node.Url);
+        var options = OfflineTests.Options(node.Url, key: null);
         options.GetToken = Fetch;
         var estimate = await new SMapOffline(options).EstimateAsync(Region);
         Assert.Equal(4, estimate.Tiles);       // one tile a zoom, 0 to 3
@@ -53,10 +47,9 @@ public class NodeJobTests
         // A remembered order that starts with the dead node: the request moves on, and the dead one is demoted.
         var store = new SMapMemoryStore();
         store.Set("smap.nodes:" + SMapNodeSelector.Trim(dead), $$"""{"urls":["{{SMapNodeSelector.Trim(dead)}}","{{SMapNodeSelector.Trim(node.Url)}}"],"at":{{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}}}""");
-        var options = Options(dead);
+        var options = OfflineTests.Options(dead);
         options.Nearest = true;
         options.Store = store;
-        options.ApiKey = Node.Key;
         Assert.Equal(4, (await new SMapOffline(options).EstimateAsync(Region)).Tiles);
         Assert.StartsWith("{\"urls\":[\"" + SMapNodeSelector.Trim(node.Url), store.Get("smap.nodes:" + SMapNodeSelector.Trim(dead)));
     }

@@ -7,7 +7,7 @@ namespace Dratarel.SMap.Tests;
 
 public class OfflineTests
 {
-    static readonly SMapOfflineRegion Region = new("prague", new SMapBounds(14.3, 50.0, 14.5, 50.1), 0, 3);
+    internal static readonly SMapOfflineRegion Region = new("prague", new SMapBounds(14.3, 50.0, 14.5, 50.1), 0, 3);
 
     // The tiles over the region at zooms 0 to 3, as z/x/y.
     static readonly (int Z, int X, int Y)[] Over = [(0, 0, 0), (1, 1, 0), (2, 2, 1), (3, 4, 2)];
@@ -28,11 +28,13 @@ public class OfflineTests
 
     static Dictionary<(int Z, int X, int Y), byte[]> Tiles(int size) => Over.ToDictionary(t => t, _ => RandomNumberGenerator.GetBytes(size));
 
-    static SMapOffline Offline(Uri node) => new(new SMapOptions
+    internal static SMapOptions Options(Uri node, string? key = Node.Key) => new()
     {
-        BaseUrl = node, Nearest = false, Store = new SMapMemoryStore(), ApiKey = Node.Key,
+        BaseUrl = node, Nearest = false, Store = new SMapMemoryStore(), ApiKey = key,
         OfflineDirectory = Directory.CreateTempSubdirectory("smap-offline-").FullName,
-    });
+    };
+
+    static SMapOffline Offline(Uri node) => new(Options(node));
 
     static byte[]? Held(SMapOffline offline, (int Z, int X, int Y) t) =>
         new SMapPmtiles(Path.Combine(offline.Directory, Region.Id, "1", "region.pmtiles")).Tile(t.Z, t.X, t.Y);
@@ -124,7 +126,8 @@ public class OfflineTests
         Assert.Equal(SMapOfflineServer.BaseUrl("prague") + "/tiles/{z}/{x}/{y}", (string?)style["sources"]!["base"]!["tiles"]![0]);
         Assert.Equal(tiles[(1, 1, 0)], server.Answer(new Uri(SMapOfflineServer.BaseUrl("prague") + "/tiles/1/1/0")).Body);
 
-        var options = new SMapOptions { BaseUrl = node.Url, Nearest = false, ApiKey = Node.Key, OfflineDirectory = offline.Directory, Store = new SMapMemoryStore() };
+        var options = Options(node.Url);
+        options.OfflineDirectory = offline.Directory;
         var (host, page) = await MapHost.StartAsync(options, ready: false);
         page.PostPageMessage($$"""{"type":"error","message":"style","status":404,"url":"{{node.Url}}v1/styles/light"}""");
         await MapHost.WaitFor(() => page.DocumentScripts.Any(s => s.Contains("/offline/prague/")));
