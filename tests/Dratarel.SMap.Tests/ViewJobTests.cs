@@ -126,6 +126,11 @@ public class ViewJobTests
         page.PostPageMessage("""{"type":"toolsChange","hidden":["zoom"],"changed":"zoom"}""");
         Assert.Equal([new SMapToolState("zoom", "Zoom", false)], host.Tools());
         Assert.False(shown);
+
+        // A layers tool at the views' default position (top right) reaches the page; no position is refused.
+        host.AddLayersTool("layers", new SMapLayersTool(), "Layers", SMapToolPosition.TopRight);
+        Assert.Equal(("addTool", "layers"), ((string?)page.Commands[^1]["cmd"], (string?)page.Commands[^1]["id"]));
+        Assert.Throws<ArgumentException>(() => host.AddLayersTool("none", new SMapLayersTool(), "Layers", SMapToolPosition.None));
     }
 
     [Fact]
@@ -138,7 +143,9 @@ public class ViewJobTests
         Assert.Equal("pra", asked);
         var answer = Last(page, "searchAnswer");
         Assert.Equal((7, "Prague"), ((int)answer["request"]!, (string?)answer["results"]![0]!["label"]));
-        Assert.Throws<ArgumentException>(() => host.AddSearchTool("right", new SMapSearchOptions(_ => null!), "x", SMapToolPosition.TopRight));
+        host.AddSearchTool("right", new SMapSearchOptions(_ => null!), "x", SMapToolPosition.TopRight);
+        Assert.Equal("right", (string?)page.Commands[^1]["id"]);
+        Assert.Throws<ArgumentException>(() => host.AddSearchTool("none", new SMapSearchOptions(_ => null!), "x", SMapToolPosition.None));
 
         var picture = host.ExportAsync(new SMapExportOptions());
         Reply(page, "toDataURL", "\"data:image/png;base64,AQID\"");

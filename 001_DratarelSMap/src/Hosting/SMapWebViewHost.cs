@@ -1645,8 +1645,8 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     {
         ArgumentNullException.ThrowIfNull(o);
         ArgumentNullException.ThrowIfNull(o.Search);
-        // A top-right position is refused for this tool, with the exception naming the position.
-        if (position == SMapToolPosition.TopRight)
+        // A tool the map makes sits in a corner: no position (None) is refused, with the exception naming the position.
+        if (position == SMapToolPosition.None)
             throw new ArgumentException("sMap: a tool the map makes sits in a corner", nameof(position));
         // Kept before the tool is added, so Search and searchPick can find it.
         searchTools[id] = new() { Options = o };
@@ -2247,8 +2247,8 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     internal void AddLayersTool(string id, SMapLayersTool tool, string label, SMapToolPosition position)
     {
         ArgumentNullException.ThrowIfNull(tool);
-        // A top-right position is refused for this tool.
-        if (position == SMapToolPosition.TopRight)
+        // A tool the map makes sits in a corner: no position (None) is refused.
+        if (position == SMapToolPosition.None)
             throw new ArgumentException("sMap: a tool the map makes sits in a corner", nameof(position));
         layersTools[id] = tool;
         AddTool(new(id, label, position) { PageKind = "layers", PageOptions = SMapNativeCommands.LayersTool(tool, label) }, null);
