@@ -190,12 +190,15 @@ internal static class SMapNodePlan
             foreach (var (vehicle, stops) in Routes)
             {
                 var legs = Legs(vehicle, stops);
+                var start = Ends(vehicle).Start;
                 double driven = 0;
                 var shown = new JsonArray();
-                for (int i = 0; i < stops.Count; i++)
+                if (start is not null) shown.Add(new JsonObject { ["type"] = "start" });
+                // Leg i ends at stop i; the leg after the last stop ends at the vehicle's end.
+                for (int i = 0; i < legs.Count; i++)
                 {
                     driven += legs[i];
-                    var stop = new JsonObject { ["id"] = stops[i], ["type"] = "job", ["reachable"] = true };
+                    var stop = i < stops.Count ? new JsonObject { ["id"] = stops[i], ["type"] = "job", ["reachable"] = true } : new JsonObject { ["type"] = "end" };
                     if (departed is { } d) stop["arrival"] = d.UtcDateTime.AddSeconds(Math.Round(driven / Speed)).ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture);
                     shown.Add(stop);
                 }
@@ -220,7 +223,7 @@ internal static class SMapNodePlan
                 ["unassigned"] = new JsonArray([.. places.Keys.Where(id => !placed.Contains(id)).Select(id => (JsonNode)id)]),
                 ["summary"] = new JsonObject
                 {
-                    ["distance_meters"] = distance, ["duration_seconds"] = duration, ["stops"] = count, ["violation_count"] = 0, ["unreachable_legs"] = 0,
+                    ["distance_meters"] = distance, ["duration_seconds"] = duration, ["tasks"] = count, ["violation_count"] = 0, ["unreachable_legs"] = 0,
                 },
             };
         }

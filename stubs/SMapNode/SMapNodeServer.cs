@@ -92,7 +92,8 @@ public static class SMapNodeServer
         });
         SMapNodePlan.Map(app);
 
-        // Reads CSV (a header with lat and lng or lon, each other column a property) and GeoJSON;
+        // Reads CSV (a header with the columns named by lat= and lng=, else lat and lng or lon, each
+        // other column a property) and GeoJSON;
         // the other formats the SDK names are refused.
         app.MapPost("/v1/convert", async (HttpRequest r) =>
         {
@@ -104,7 +105,8 @@ public static class SMapNodeServer
                         ? Results.Json(fc) : Results.Json(new JsonObject { ["error"] = "not a FeatureCollection" }, statusCode: 422);
                 case "csv":
                     var rows = text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(l => l.Split(',')).ToList();
-                    int lat = Array.IndexOf(rows[0], "lat"), lng = Math.Max(Array.IndexOf(rows[0], "lng"), Array.IndexOf(rows[0], "lon"));
+                    string? latName = r.Query["lat"], lngName = r.Query["lng"];
+                    int lat = Array.IndexOf(rows[0], latName ?? "lat"), lng = lngName is not null ? Array.IndexOf(rows[0], lngName) : Math.Max(Array.IndexOf(rows[0], "lng"), Array.IndexOf(rows[0], "lon"));
                     if (lat < 0 || lng < 0) return Results.Json(new JsonObject { ["error"] = "the CSV has no lat and lng columns" }, statusCode: 422);
                     double N(string s) => double.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
                     return Results.Json(new JsonObject
@@ -123,25 +125,30 @@ public static class SMapNodeServer
             }
         });
 
-        // A box as a region file: a tar of manifest.json, style.json and region.pmtiles. Each
-        // version served is kept under versions/, so a later patch can start from it.
+        // A box as a region file: a tar of manifest.json, style.json, region.pmtiles and the asked
+        // data layers the data folder holds (layers/<id>.pmtiles). Each version served is kept
+        // under versions/, so a later patch can start from it.
         app.MapGet("/v1/offline/region", (HttpContext c) =>
         {
-            var (version, archiveBytes, count) = Region(Box(c.Request.Query));
-            var tar = Tar(new()
+            var box = Box(c.Request.Query);
+            var (version, archiveBytes, count) = Region(box);
+            var layers = Layers(box, c.Request.Query["layers"]);
+            var tar = Tar(new(layers)
             {
-                ["manifest.json"] = Manifest(version, count, c.Request.Query["lang"]),
+                ["manifest.json"] = Manifest(version, count, c.Request.Query["lang"], layers.Keys),
                 ["style.json"] = RegionStyle(),
                 ["region.pmtiles"] = archiveBytes,
             });
             return Results.Bytes(tar, "application/x-tar", entityTag: new Microsoft.Net.Http.Headers.EntityTagHeaderValue("\"" + version + "\""), enableRangeProcessing: true);
         });
 
-        // A patch from a version served before: 204 when nothing changed, 409 when that version is unknown.
+        // A patch from a version served before: 204 when nothing changed, 409 when that version is
+        // unknown. The asked data layers come whole, replacing the region's layers/.
         app.MapGet("/v1/offline/patch", (HttpContext c) =>
         {
             var q = c.Request.Query;
-            var (version, current, count) = Region(Box(q));
+            var box = Box(q);
+            var (version, current, count) = Region(box);
             string from = q["from"].ToString(), styleHash = Hash(RegionStyle());
             if (from == version && q["style_hash"] == styleHash) return Results.StatusCode(204);
             var old = Path.Combine(settings.Data, "versions", from + ".pmtiles");
@@ -149,12 +156,13 @@ public static class SMapNodeServer
             Dictionary<ulong, byte[]> before = Contents(File.ReadAllBytes(old)), now = Contents(current);
             var changed = new SortedDictionary<ulong, byte[]>(now.Where(t => !before.TryGetValue(t.Key, out var b) || !b.AsSpan().SequenceEqual(t.Value)).ToDictionary());
             var removed = new JsonArray([.. before.Keys.Where(id => !now.ContainsKey(id)).Order().Select(id => (JsonNode)new JsonArray(id, 1))]);
-            var manifest = JsonNode.Parse(Manifest(version, count, q["lang"]))!.AsObject();
+            var layers = Layers(box, q["layers"]);
+            var manifest = JsonNode.Parse(Manifest(version, count, q["lang"], layers.Keys))!.AsObject();
             manifest["kind"] = "patch";
             manifest["from_version"] = from;
             manifest["removed"] = removed;
             manifest["archive_file"] = "patch.pmtiles";
-            return Results.Bytes(Tar(new()
+            return Results.Bytes(Tar(new(layers)
             {
                 ["manifest.json"] = Encoding.UTF8.GetBytes(manifest.ToJsonString()),
                 ["style.json"] = RegionStyle(),
@@ -166,9 +174,7 @@ public static class SMapNodeServer
         (string Version, byte[] Archive, long Tiles) Region(Area box)
         {
             var source = Source() ?? throw new BadHttpRequestException("the node holds no tiles", 404);
-            var tiles = new SortedDictionary<ulong, byte[]>();
-            foreach (var (z, x, y) in box.Tiles())
-                if (source.Tile(z, x, y) is { } bytes) tiles[SMapPmtiles.TileId(z, (ulong)x, (ulong)y)] = bytes;
+            var tiles = Cut(source, box);
             var packed = Pack(tiles, source.Head);
             var version = Hash(packed);
             var kept = Path.Combine(settings.Data, "versions", version + ".pmtiles");
@@ -177,9 +183,26 @@ public static class SMapNodeServer
             return (version, packed, tiles.Count);
         }
 
-        byte[] Manifest(string version, long tiles, string? language) => Encoding.UTF8.GetBytes(new JsonObject
+        // The asked layer ids that the data folder holds, each cut to the box, by their file in the region.
+        Dictionary<string, byte[]> Layers(Area box, string? asked)
+        {
+            var files = new Dictionary<string, byte[]>();
+            foreach (var id in (asked ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var file = Path.Combine(settings.Data, SMapOfflineFiles.LayerFile(id));
+                if (SMapTileSources.IsLayerId(id) && File.Exists(file))
+                {
+                    var source = new SMapPmtiles(file);
+                    files[SMapOfflineFiles.LayerFile(id)] = Pack(Cut(source, box), source.Head);
+                }
+            }
+            return files;
+        }
+
+        byte[] Manifest(string version, long tiles, string? language, IEnumerable<string> layers) => Encoding.UTF8.GetBytes(new JsonObject
         {
             ["archive_version"] = version, ["style_hash"] = Hash(RegionStyle()), ["tiles"] = tiles, ["valid_days"] = 30, ["lang"] = language,
+            ["layers"] = new JsonArray([.. layers.Select(f => (JsonNode)Path.GetFileNameWithoutExtension(f))]),
         }.ToJsonString());
 
         // The node's style with its vector sources read from the region's own archive.
@@ -190,6 +213,23 @@ public static class SMapNodeServer
                 if (source?["type"]?.ToString() == "vector") source["url"] = "pmtiles://" + SMapOfflineFiles.Placeholder + "/region.pmtiles";
             return Encoding.UTF8.GetBytes(style.ToJsonString());
         }
+    }
+
+    /// <summary>The tiles of the archive inside the box, by tile id.</summary>
+    static SortedDictionary<ulong, byte[]> Cut(SMapPmtiles source, Area box)
+    {
+        var tiles = new SortedDictionary<ulong, byte[]>();
+        foreach (var (z, x, y) in box.Tiles())
+            if (source.Tile(z, x, y) is { } bytes) tiles[SMapPmtiles.TileId(z, (ulong)x, (ulong)y)] = bytes;
+        return tiles;
+    }
+
+    /// <summary>The zoom of a tile id: ids of zoom z start at (4^z - 1) / 3.</summary>
+    static int Zoom(ulong id)
+    {
+        int z = 0;
+        while (id >= ((1UL << 2 * (z + 1)) - 1) / 3) z++;
+        return z;
     }
 
     static string Hash(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes))[..16];
@@ -230,8 +270,9 @@ public static class SMapNodeServer
         header[97] = 2;
         header[98] = 1;
         header[99] = head.TileType;
-        header[100] = (byte)head.MinZoom;
-        header[101] = (byte)head.MaxZoom;
+        // The zooms of the tiles held; ids grow with the zoom.
+        header[100] = (byte)(tiles.Count > 0 ? Zoom(tiles.Keys.First()) : head.MinZoom);
+        header[101] = (byte)(tiles.Count > 0 ? Zoom(tiles.Keys.Last()) : head.MaxZoom);
         return [.. header, .. root, .. leaves, .. data.ToArray()];
     }
 

@@ -18,12 +18,19 @@ public class OfflineTests
         folder ??= Directory.CreateTempSubdirectory("smap-data-").FullName;
         File.WriteAllText(Path.Combine(folder, "style.json"),
             """{"version":8,"sources":{"base":{"type":"vector","url":"https://tiles.invalid/base.json"}},"layers":[{"id":"water","type":"fill","source":"base","source-layer":"water"}]}""");
+        Archive(tiles, Path.Combine(folder, "region.pmtiles"));
+        return folder;
+    }
+
+    /// <summary>The tiles written as a PMTiles archive at <paramref name="path"/>.</summary>
+    static void Archive(IDictionary<(int Z, int X, int Y), byte[]> tiles, string path)
+    {
         var sorted = tiles.Select(t => (Id: SMapPmtiles.TileId(t.Key.Z, (ulong)t.Key.X, (ulong)t.Key.Y), Bytes: t.Value)).OrderBy(t => t.Id).ToList();
         long offset = 0;
         var entries = sorted.Select(t => { var e = new Entry(t.Id, offset, t.Bytes.Length, 1); offset += t.Bytes.Length; return e; }).ToArray();
         var archive = SMapPmtilesTests.WriteArchive(SMapPmtilesTests.Dir(entries), [], [.. sorted.SelectMany(t => t.Bytes)]);
-        File.Move(archive, Path.Combine(folder, "region.pmtiles"), true);
-        return folder;
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.Move(archive, path, true);
     }
 
     static Dictionary<(int Z, int X, int Y), byte[]> Tiles(int size) => Over.ToDictionary(t => t, _ => RandomNumberGenerator.GetBytes(size));
@@ -117,14 +124,20 @@ public class OfflineTests
     public async Task AHeldRegionIsServedToThePageAndTheHostFallsBackToItWhenTheStyleFails()
     {
         var tiles = Tiles(100);
-        await using var node = await Node.StartAsync(Data(tiles));
+        var data = Data(tiles);
+        var stops = Tiles(50);
+        Archive(stops, Path.Combine(data, "layers", "b1.stops.pmtiles"));
+        await using var node = await Node.StartAsync(data);
         var offline = Offline(node.Url);
-        await offline.DownloadAsync(Region);
+        // Zooms 1 to 3, with a data layer.
+        await offline.DownloadAsync(new SMapOfflineRegion("prague", new SMapBounds(14.3, 50.0, 14.5, 50.1), 1, 3) { Layers = ["b1.stops"] });
         var server = new SMapOfflineServer(offline);
 
         var style = JsonNode.Parse(server.Answer(new Uri(SMapOfflineServer.StyleUrl("prague"))).Body)!;
-        Assert.Equal(SMapOfflineServer.BaseUrl("prague") + "/tiles/{z}/{x}/{y}", (string?)style["sources"]!["base"]!["tiles"]![0]);
+        var source = style["sources"]!["base"]!;
+        Assert.Equal((SMapOfflineServer.BaseUrl("prague") + "/tiles/{z}/{x}/{y}", 1, 3), ((string?)source["tiles"]![0], (int)source["minzoom"]!, (int)source["maxzoom"]!));
         Assert.Equal(tiles[(1, 1, 0)], server.Answer(new Uri(SMapOfflineServer.BaseUrl("prague") + "/tiles/1/1/0")).Body);
+        Assert.Equal(stops[(3, 4, 2)], server.Answer(new Uri(SMapOfflineServer.LayerTilesUrl("prague", "b1.stops").Replace("{z}/{x}/{y}", "3/4/2"))).Body);
 
         var options = Options(node.Url);
         options.OfflineDirectory = offline.Directory;

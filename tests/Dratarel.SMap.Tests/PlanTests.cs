@@ -5,9 +5,10 @@ namespace Dratarel.SMap.Tests;
 
 public class PlanTests
 {
-    // One vehicle west of four jobs on a line eastwards: a, b, c, then d, which is not planned.
+    // One vehicle west of four jobs on a line eastwards: a, b, c, then d, which is not planned;
+    // a second one east of them that ends further east.
     static SMapPlan Plan(params string[] order) => SMapPlan.FromJson($$$"""
-        {"vehicles":[{"id":"v1","start":[14.40,50.08]},{"id":"v2","start":[14.60,50.08]}],
+        {"vehicles":[{"id":"v1","start":[14.40,50.08]},{"id":"v2","start":[14.60,50.08],"end":[14.62,50.08]}],
          "jobs":[{"id":"a","location":[14.42,50.08]},{"id":"b","location":[14.44,50.08]},
                  {"id":"c","location":[14.46,50.08]},{"id":"d","location":{"lat":50.08,"lng":14.48}}],
          "routes":[{"vehicle_id":"v1","stops":[{{{string.Join(",", order.Select(s => "\"" + s + "\""))}}}]}],
@@ -16,7 +17,7 @@ public class PlanTests
 
     static SMapPlanEditor Editor(Node node) => new(new SMapPlanEditorOptions(SMapPlanCredentials.Key(Node.Key)) { BaseUrl = node.Url, SmapUrl = node.Url });
 
-    static double Distance(SMapPlanEditor editor) => editor.GetResult()!.Summary!["distance_meters"]!.GetValue<double>();
+    static double Distance(SMapPlanEditor editor) => editor.GetResult()!.Route("v1")!["distance_meters"]!.GetValue<double>();
 
     [Fact]
     public async Task PlansOnTheNodeWithCostsAndUnplannedStops()
@@ -32,7 +33,7 @@ public class PlanTests
         Assert.Equal(SMapGeo.Distance([14.40, 50.08], [14.46, 50.08]), Distance(editor), 0);
         Assert.True(Distance(editor) < before);
         Assert.Equal(["d"], editor.GetPlan()!.Unassigned);
-        Assert.Equal("2026-12-25T08:01:43Z", (string?)editor.GetResult()!.Route("v1")!["stops"]![0]!["arrival"]);
+        Assert.Equal("2026-12-25T08:01:43Z", (string?)editor.GetResult()!.Route("v1")!["stops"]![1]!["arrival"]);
     }
 
     [Fact]
@@ -77,6 +78,9 @@ public class PlanTests
         var binding = new SMapPlanBinding(host, editor, new SMapPlanLayerOptions());
         Assert.Contains(page.Commands, c => c.ToJsonString().Contains("plan:legs"));
         Assert.Contains(page.Commands, c => (string?)c["cmd"] == "planDragOn");
+        // The priced route keeps the leg to a vehicle's end: v1 draws a leg to each stop, v2 its leg to its end.
+        var legs = editor.Features().Legs.Select(l => ((string?)l["properties"]!["vehicle_id"], (int)l["properties"]!["position"]!));
+        Assert.Equal([("v1", 1), ("v1", 2), ("v1", 3), ("v2", 1)], legs);
 
         page.PostPageMessage("""{"type":"planDrag","id":"plan","phase":"start","stop":"c","x":0,"y":0}""");
         var hits = """[{"kind":"stop","id":"a","vehicle_id":"v1","position":1}]""";
@@ -98,6 +102,7 @@ public class PlanTests
         Assert.Equal(["a", "b"], rows.Where(r => r.Kind == SMapPlanPanelRowKind.Stop).Select(r => SMapPlanPanelLayout.StopId(model, r)));
         Assert.Equal(["c", "d"], rows.Where(r => r.Kind == SMapPlanPanelRowKind.Job).Select(r => SMapPlanPanelLayout.StopId(model, r)));
         Assert.Equal("Unassigned (2)", model.UnassignedTitle);
+        Assert.Equal("2", model.Totals.Single(t => t.Key == "stops").Value);
         Assert.Equal("Arrives 08:01", model.Routes[0].Stops[0].ArrivalLabel);
     }
 

@@ -182,6 +182,8 @@ public class ViewJobTests
         var collection = await client.ConvertAsync("name,lat,lng\nshop,50.08,14.42\n", "CSV");
         var feature = collection["features"]![0]!;
         Assert.Equal((14.42, 50.08, "shop"), ((double)feature["geometry"]!["coordinates"]![0]!, (double)feature["geometry"]!["coordinates"]![1]!, (string?)feature["properties"]!["name"]));
+        var named = await client.ConvertAsync("y,x\n50.08,14.42\n", "csv", lat: "y", lng: "x");
+        Assert.Equal("[14.42,50.08]", named["features"]![0]!["geometry"]!["coordinates"]!.ToJsonString());
         Assert.Equal(SMapErrorKind.InvalidArgument, (await Assert.ThrowsAsync<SMapException>(() => client.ConvertAsync("x", "shp"))).Kind);
         Assert.Equal(SMapErrorKind.Format, (await Assert.ThrowsAsync<SMapException>(() => client.ConvertAsync("a,b\n1,2", "csv"))).Kind);
         Assert.Equal(SMapGeo.Distance([14.42, 50.08], [14.42, 50.09]), SMapGeo.Length(JsonNode.Parse("""{"type":"LineString","coordinates":[[14.42,50.08],[14.42,50.09]]}""")), 6);
