@@ -189,11 +189,11 @@ public static class SMapNodeServer
             var files = new Dictionary<string, byte[]>();
             foreach (var id in (asked ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))
             {
-                var file = Path.Combine(settings.Data, SMapOfflineFiles.LayerFile(id));
-                if (SMapTileSources.IsLayerId(id) && File.Exists(file))
+                var name = SMapOfflineFiles.LayerFile(id);
+                if (SMapTileSources.IsLayerId(id) && File.Exists(Path.Combine(settings.Data, name)))
                 {
-                    var source = new SMapPmtiles(file);
-                    files[SMapOfflineFiles.LayerFile(id)] = Pack(Cut(source, box), source.Head);
+                    var source = new SMapPmtiles(Path.Combine(settings.Data, name));
+                    files[name] = Pack(Cut(source, box), source.Head);
                 }
             }
             return files;
@@ -224,11 +224,11 @@ public static class SMapNodeServer
         return tiles;
     }
 
-    /// <summary>The zoom of a tile id: ids of zoom z start at (4^z - 1) / 3.</summary>
+    /// <summary>The zoom of a tile id: the ids of zoom z + 1 start at that zoom's 0/0/0.</summary>
     static int Zoom(ulong id)
     {
         int z = 0;
-        while (id >= ((1UL << 2 * (z + 1)) - 1) / 3) z++;
+        while (id >= SMapPmtiles.TileId(z + 1, 0, 0)) z++;
         return z;
     }
 

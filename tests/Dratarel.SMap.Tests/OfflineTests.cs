@@ -130,7 +130,7 @@ public class OfflineTests
         await using var node = await Node.StartAsync(data);
         var offline = Offline(node.Url);
         // Zooms 1 to 3, with a data layer.
-        await offline.DownloadAsync(new SMapOfflineRegion("prague", new SMapBounds(14.3, 50.0, 14.5, 50.1), 1, 3) { Layers = ["b1.stops"] });
+        await offline.DownloadAsync(new SMapOfflineRegion(Region.Id, Region.Bounds, 1, 3) { Layers = ["b1.stops"] });
         var server = new SMapOfflineServer(offline);
 
         var style = JsonNode.Parse(server.Answer(new Uri(SMapOfflineServer.StyleUrl("prague"))).Body)!;
