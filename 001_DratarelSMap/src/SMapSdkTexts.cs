@@ -31,8 +31,9 @@ internal static class SMapSdkTexts {
     /// <summary> The table's language for a language tag, English when it has none. </summary>
     internal static string Language(string? tag) {
         // A null tag counts as English; lower-casing makes matching case-insensitive, and the
-        // single-language keys in the table are already lower case.
-        var lower = (tag ?? "en").ToLowerInvariant();
+        // single-language keys in the table are already lower case. An underscore separates
+        // subtags as a hyphen does, so "zh_TW" is read as "zh-tw".
+        var lower = (tag ?? "en").ToLowerInvariant().Replace('_', '-');
 
         // Checked before the general zh test: zh-Hant and the TW, HK and MO regions map to
         // Traditional, so "zh-TW" gives "zh-Hant".

@@ -31,8 +31,9 @@ internal static class SMapSdkTexts
     internal static string Language(string? tag)
     {
         // A null tag is treated as English. Lower-casing makes matching case-insensitive, so
-        // "ZH-TW" and "pt-BR" match.
-        var t = (tag ?? "en").ToLowerInvariant();
+        // "ZH-TW" and "pt-BR" match. An underscore separates subtags as a hyphen does, so
+        // "zh_TW" is read as "zh-tw".
+        var t = (tag ?? "en").ToLowerInvariant().Replace('_', '-');
         // Traditional Chinese is chosen by script or by region (Taiwan, Hong Kong, Macau) before
         // the general "zh" check, which would otherwise catch them.
         if (t.StartsWith("zh-hant", StringComparison.Ordinal) || t.StartsWith("zh-tw", StringComparison.Ordinal)

@@ -255,7 +255,8 @@ internal static class SMapSdkTexts
     /// <summary>The supported key the tag falls back to, or "en" when none match.</summary>
     internal static string Language(string? tag)
     {
-        string lower = (tag ?? "en").ToLowerInvariant();
+        // An underscore separates subtags as a hyphen does, so "zh_TW" is read as "zh-tw".
+        string lower = (tag ?? "en").ToLowerInvariant().Replace('_', '-');
         // Traditional-script tags and the regions that use that script are matched before the
         // plain zh prefix, which would otherwise map them to zh-Hans. For example, "zh-TW" gives
         // zh-Hant and "zh-CN" gives zh-Hans.

@@ -93,6 +93,12 @@ public class ViewJobTests
         Reply(page, "featuresAt", """[{"layer":"heat","feature":{"type":"Feature","properties":{"name":"a"}}}]""");
         var at = Assert.Single(await found);
         Assert.Equal("heat", at.Layer);
+
+        string? dragged = null;
+        host.AddPoints("shops", SMapData.FromGeoJson("""{"type":"FeatureCollection","features":[{"type":"Feature","properties":{"code":"s1"},"geometry":{"type":"Point","coordinates":[14.42,50.08]}}]}"""),
+            new SMapPointOptions { IdProperty = "code", Drag = new() { OnDragEnd = (f, _) => dragged = f.Key } });
+        page.PostPageMessage("""{"type":"drag","layer":"shops","phase":"end","lat":50.08,"lng":14.42,"properties":{"code":"s1"}}""");
+        Assert.Equal("s1", dragged);
     }
 
     [Fact]

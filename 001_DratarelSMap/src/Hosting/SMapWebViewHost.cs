@@ -2436,7 +2436,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         if (nativeLayers.TryGetValue(layer, out var native) && native.Markers is not null)
         { drag = native.Markers.Drag; collection = native.Data; idProperty = native.Markers.IdProperty; }
         else if (definitions.TryGetValue(layer, out var def) && def.Points is not null)
-        { drag = def.Points.Drag; collection = def.Collection; idProperty = null; }
+        { drag = def.Points.Drag; collection = def.Collection; idProperty = def.Points.IdProperty; }
         else return;
         // The feature is found where the drag began.
         if (phase == "start") dragFrom[layer] = at;

@@ -184,9 +184,11 @@ public sealed class SMapPlanPanel : UserControl
         this.rows = SMapPlanPanelLayout.Rows(model);
         this.list.SuspendLayout();
         // The old rows are copied out before Clear and disposed afterwards. Clear alone would
-        // leave their handles and handlers alive, and every render would leak a full set.
+        // leave their handles and handlers alive, and every render would leak a full set. The
+        // shared tooltip lets go of their arrival labels too.
         var existing = this.list.Controls.Cast<Control>().ToList();
         this.list.Controls.Clear();
+        this.tips.RemoveAll();
         foreach (var control in existing)
         {
             control.Dispose();
@@ -208,11 +210,12 @@ public sealed class SMapPlanPanel : UserControl
     {
         // The scrollbar width is always taken off, whether or not the bar is showing, so rows do
         // not jump when it appears. The width never goes below 40; with a 300-pixel client area
-        // and a 17-pixel bar, rows are 281 pixels wide.
+        // and a 17-pixel bar, rows are 281 pixels wide. The rows size themselves, so the width is
+        // held as their least and greatest width; their height still follows their content.
         var width = Math.Max(40, this.list.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 2);
         foreach (Control control in this.list.Controls)
         {
-            control.Width = width;
+            control.MinimumSize = control.MaximumSize = new Size(width, 0);
         }
     }
 
