@@ -35,8 +35,8 @@ internal static class SMapRoadAttributesJson
         // Control and Info are written only when false, so a config with nothing set stays empty.
         if (!o.Control) config["control"] = false;
         if (!o.Info) config["info"] = false;
-        // An empty config returns null, the same as having no options.
-        return config.Count == 0 ? null : config;
+        // An empty config is still on, with the page's own starting values.
+        return config;
     }
 
     // null leaves a setting the page already has.

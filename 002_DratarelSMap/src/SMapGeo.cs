@@ -1139,7 +1139,9 @@ public static class SMapGeo
         var edges = new List<SEdge>();
         for (var c = 0; c < chains.Count; c++)
         {
-            var pts = chains[c].Pts;
+            // A position repeated in a row is dropped, so the edges on either side of it stay
+            // neighbours.
+            var pts = chains[c].Pts.Where((p, i) => i == 0 || p[0] != chains[c].Pts[i - 1][0] || p[1] != chains[c].Pts[i - 1][1]).ToList();
             var last = pts.Count - 1;
             for (var i = 0; i < last; i++)
                 if (pts[i][0] != pts[i + 1][0] || pts[i][1] != pts[i + 1][1])

@@ -797,6 +797,14 @@ public sealed class SMapPlanEditor : IDisposable {
         if (Current is not { } entry) {
             return () => Fail("sMap plan editor: no plan; call SetPlanAsync first");
         }
+        List<SMapPlanRoute>? next;
+        try {
+            next = local?.Invoke(entry.Routes);
+        } catch (SMapPlanException e) {
+            // A rejected local edit fails before Supersede, so an edit still in flight goes on. The
+            // returned function replays the same exception.
+            return () => Task.FromException<SMapPlanEditResult?>(e);
+        }
         Supersede();
         ClearPreview();
         // A local edit is shown at once as a new history entry, and the answer prices that entry.
@@ -804,14 +812,6 @@ public sealed class SMapPlanEditor : IDisposable {
         // A local edit changes the plan before the network answers, so undo covers it at once. A
         // failure removes it again in Answered.
         if (local is not null) {
-            List<SMapPlanRoute> next;
-            try {
-                next = local(entry.Routes);
-            } catch (SMapPlanException e) {
-                // A rejected local edit fails before Supersede has sent anything new. The returned
-                // function replays the same exception.
-                return () => Task.FromException<SMapPlanEditResult?>(e);
-            }
             var added = new Entry(kind, next, entry.Jobs);
             // Adding an entry after the cursor discards the redo tail.
             history.RemoveRange(at + 1, history.Count - at - 1);
@@ -831,8 +831,9 @@ public sealed class SMapPlanEditor : IDisposable {
         return Request(kind, Paths[kind], body, tentative, details, wait);
     }
 
-    /// <summary>Prices an entry's own routes and jobs. The answer is written onto that entry.</summary>
-    private Func<Task<SMapPlanEditResult?>> Price(Entry entry) => Request(
+    /// <summary>Prices an entry's own routes and jobs. The answer is written onto that entry. After
+    /// <see cref="Destroy"/> it fails without touching the server, as <see cref="Run"/> does.</summary>
+    private Func<Task<SMapPlanEditResult?>> Price(Entry entry) => IsDestroyed ? () => Fail("sMap plan editor: destroyed") : Request(
         SMapPlanEditKind.Recost,
         Paths[SMapPlanEditKind.Recost],
         MakeBody(entry.Routes, entry.Jobs, new JsonObject()),
@@ -1118,8 +1119,8 @@ public sealed class SMapPlanEditor : IDisposable {
                 return null;
             }
             matrixRetryAt = null;
-            // An open whose key has been replaced by a newer one still returns its id to its own
-            // caller, but is not installed as the current snapshot.
+            // An open whose key has been replaced by a newer one is not installed as the current
+            // snapshot; it is closed again, as after Destroy, and gives its caller no id.
             if (openingKey == key) {
                 matrix = id;
                 matrixKey = key;
@@ -1128,6 +1129,9 @@ public sealed class SMapPlanEditor : IDisposable {
                     .OfType<JsonObject>()
                     .Select(p => (p["lat"]!.GetValue<double>(), p["lng"]!.GetValue<double>()))
                     .ToList();
+            } else {
+                CloseMatrix(id);
+                return null;
             }
             Snapshot?.Invoke(this, new SMapPlanSnapshotEventArgs(
                 "opened", id,

@@ -106,6 +106,8 @@ public static class SMapPlanTexts
             : data.Texts.TryGetValue(data.Fallback, out IReadOnlyDictionary<string, string>? fb)
                 ? fb
                 : new Dictionary<string, string>();
+        // A word the language's row lacks is taken from the fallback row.
+        data.Texts.TryGetValue(data.Fallback, out IReadOnlyDictionary<string, string>? back);
         Dictionary<string, string> merged = new(StringComparer.Ordinal);
         // Only keys listed in the table are returned; labels for other keys are ignored.
         foreach (string key in data.Keys)
@@ -113,7 +115,8 @@ public static class SMapPlanTexts
             // An empty label counts as unset, so a caller cannot blank out a word this way.
             merged[key] = labels is not null && labels.TryGetValue(key, out string? custom) && !string.IsNullOrEmpty(custom)
                 ? custom
-                : row.TryGetValue(key, out string? word) ? word : key;
+                : row.TryGetValue(key, out string? word) ? word
+                : back is not null && back.TryGetValue(key, out string? backWord) ? backWord : key;
         }
         return merged;
     }

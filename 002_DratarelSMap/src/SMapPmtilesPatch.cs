@@ -36,9 +36,12 @@ internal static class SMapPmtilesPatch
     /// <summary>CRC-32, as gzip and PMTiles expect.</summary>
     internal static uint Crc32(ReadOnlySpan<byte> bytes)
     {
-        uint[] table = crcTable ?? new uint[256];
-        if (crcTable is null)
+        // The shared table is read once, so one published by another thread meanwhile is not
+        // mistaken for this call's own.
+        uint[]? table = crcTable;
+        if (table is null)
         {
+            table = new uint[256];
             for (uint i = 0; i < 256; i++)
             {
                 uint c = i;

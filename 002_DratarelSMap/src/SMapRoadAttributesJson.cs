@@ -69,7 +69,7 @@ internal static class SMapRoadAttributesJson
             s["info"] = false;
         }
 
-        return s.Count == 0 ? null : s;
+        return s;
     }
 
     /// <summary>The <c>setRoadAttributes</c> command map; only the fields the caller gave.</summary>

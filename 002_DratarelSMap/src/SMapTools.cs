@@ -126,7 +126,7 @@ public sealed class SMapToolsChangedEventArgs : EventArgs
 public sealed class SMapToolRegistry
 {
     // A tool id is 1 to 64 letters, digits, "-", "_" and ".".
-    private static readonly Regex IdPattern = new("^[A-Za-z0-9._-]{1,64}$", RegexOptions.CultureInvariant);
+    private static readonly Regex IdPattern = new("^[A-Za-z0-9._-]{1,64}\\z", RegexOptions.CultureInvariant);
 
     /// <summary>
     /// A tool the registry holds.

@@ -10,4 +10,11 @@ public class SMapGeoTests
         // 6371008.8 m * pi / 180 = 111195.08 m
         Assert.Equal(111195.08, SMapGeo.Distance([0, 0], [1, 0]), 2);
     }
+
+    [Fact]
+    public void ALineWithARepeatedPositionDoesNotCrossItself()
+    {
+        Assert.False(SMapGeo.SelfIntersects(System.Text.Json.Nodes.JsonNode.Parse("""{"type":"LineString","coordinates":[[0,0],[1,0],[1,0],[2,1]]}""")));
+        Assert.True(SMapGeo.SelfIntersects(System.Text.Json.Nodes.JsonNode.Parse("""{"type":"LineString","coordinates":[[0,0],[2,2],[2,0],[0,2]]}""")));
+    }
 }

@@ -17,11 +17,11 @@ public class ViewJobTests
     [Fact]
     public async Task StartsWithItsOptionsAndReportsErrorsAndTheUnavailableNotice()
     {
-        var options = new SMapOptions { BaseUrl = new Uri("http://127.0.0.1:9"), Nearest = false, Token = "tok", Language = "cs", Center = new SMapLatLng(50.08, 14.42), Zoom = 11, StyleName = "dark" };
+        var options = new SMapOptions { BaseUrl = new Uri("http://127.0.0.1:9"), Nearest = false, Token = "tok", Language = "cs", Center = new SMapLatLng(50.08, 14.42), Zoom = 11, StyleName = "dark", RoadAttributes = new() };
         var (host, page) = await MapHost.StartAsync(options);
         var script = page.DocumentScripts.Single();
         var config = System.Text.Json.JsonSerializer.Deserialize<string>(script["window.__smapConfig = JSON.parse(".Length..^2])!;
-        foreach (var part in new[] { "\"cs\"", "\"tok\"", "dark", "14.42", "50.08" }) Assert.Contains(part, config);
+        foreach (var part in new[] { "\"cs\"", "\"tok\"", "dark", "14.42", "50.08", "\"roadAttributes\":{}" }) Assert.Contains(part, config);
 
         SMapException? error = null;
         host.Error += e => error = e;
