@@ -161,10 +161,12 @@ internal sealed class SMapCallLog
                         && v.TryGetValue(out string? src) && src == id)
             .Select(e => e.Owner)
             .ToHashSet();
-        // Removes the source's entries and every entry of each reader; only when this removed
-        // nothing is a removeSource entry appended, with the prefixed owner.
-        if (entries.RemoveAll(e => e.Owner == owner
-                                   || (e.Owner != null && readers.Contains(e.Owner))) == 0)
+        // Removes the source's entries and every entry of each reader; only when the source had
+        // no entries of its own is a removeSource entry appended, with the prefixed owner.
+        bool made = entries.Any(e => e.Owner == owner);
+        entries.RemoveAll(e => e.Owner == owner
+                               || (e.Owner != null && readers.Contains(e.Owner)));
+        if (!made)
         {
             entries.Add(new Entry("removeSource", SMapInteropCommands.Args(id), owner));
         }

@@ -270,9 +270,11 @@ internal sealed class SMapCallLog
             .Where(e => e.Method == "addStyleLayer" && e.Args.Count > 0 && e.Args[0] is JsonObject so && so["source"] is JsonValue s && s.TryGetValue<string>(out var name) && name == id)
             .Select(e => e.Owner)
             .ToHashSet(StringComparer.Ordinal);
-        // When nothing was erased, the source was not created through the log, so a removeSource
-        // entry is kept to remove it on replay.
-        if (entries.RemoveAll(e => e.Owner == owner || (e.Owner is not null && readers.Contains(e.Owner))) == 0)
+        // When the source has no entries of its own, it was not created through the log, so a
+        // removeSource entry is kept to remove it on replay.
+        var made = entries.Any(e => e.Owner == owner);
+        entries.RemoveAll(e => e.Owner == owner || (e.Owner is not null && readers.Contains(e.Owner)));
+        if (!made)
         {
             entries.Add(new Entry("removeSource", SMapInteropCommands.Args(id), owner));
         }

@@ -442,6 +442,11 @@ namespace Dratarel.SMap.WinForms
                 host.RaiseError(new SMapException(SMapErrorKind.WebView,
                     "the WebView2 Runtime is not installed", null, 0, e));
             }
+            catch (SMapException e)
+            {
+                // The host's own failures are reported as they are, not wrapped.
+                host.RaiseError(e);
+            }
             catch (Exception e) when (e is not SMapException and not OutOfMemoryException)
             {
                 host.RaiseError(new SMapException(SMapErrorKind.WebView,

@@ -342,6 +342,9 @@ public sealed class SMapPlanPanel : UserControl
             // The tunnelling Preview event records the press even when the press lands on a child
             // button that handles the mouse itself.
             view.PreviewMouseLeftButtonDown += (_, e) => { pressAt = e.GetPosition(this); pressed = stopId; };
+            // A release without a drag forgets the press, so a later drag from another row cannot
+            // move this stop.
+            view.PreviewMouseLeftButtonUp += (_, _) => { pressAt = null; pressed = null; };
             view.PreviewMouseMove += (_, e) => StartDrag(view, e);
         }
         return view;

@@ -105,6 +105,11 @@ public class SMapView : ContentControl, IDisposable
             host.RaiseError(new SMapException(SMapErrorKind.WebView,
                 "the WebView2 Runtime is not installed", null, 0, ex));
         }
+        catch (SMapException ex)
+        {
+            // The host's own failures are reported as they are, not wrapped.
+            host.RaiseError(ex);
+        }
         catch (Exception ex) when (ex is not SMapException and not OutOfMemoryException)
         {
             host.RaiseError(new SMapException(SMapErrorKind.WebView,
