@@ -24,7 +24,7 @@ public sealed record SMapOfflineRegion
 
     /// <summary>Holds an id to the library's naming rule: 1–64 letters, digits, '_', '.' or '-'.</summary>
     private static readonly System.Text.RegularExpressions.Regex IdPattern =
-        new(@"^[A-Za-z0-9._-]{1,64}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+        new(@"^[A-Za-z0-9._-]{1,64}\z", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 
     /// <summary>
     /// Starts empty so Layers is never null when a region is built without setting it.

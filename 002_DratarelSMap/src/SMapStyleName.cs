@@ -18,7 +18,7 @@ public static class SMapStyleName
     /// Anchored at both ends so the whole id must consist of the allowed characters, and + needs at
     /// least one of them.
     /// </summary>
-    private static readonly Regex Id = new("^[A-Za-z0-9_-]+$", RegexOptions.CultureInvariant);
+    private static readonly Regex Id = new("^[A-Za-z0-9_-]+\\z", RegexOptions.CultureInvariant);
 
     /// <param name="id">Letters, digits, <c>_</c> and <c>-</c> only.</param>
     /// <returns>The normalized style name, <c>custom:id</c>.</returns>
