@@ -1139,13 +1139,13 @@ public static class SMapGeo
         var edges = new List<SEdge>();
         for (var c = 0; c < chains.Count; c++)
         {
-            // A position repeated in a row is dropped, so the edges on either side of it stay
-            // neighbours.
-            var pts = chains[c].Pts.Where((p, i) => i == 0 || p[0] != chains[c].Pts[i - 1][0] || p[1] != chains[c].Pts[i - 1][1]).ToList();
+            var given = chains[c].Pts;
+            // A position repeated in a row is dropped, so no edge has zero length and the edges on
+            // either side of it stay neighbours.
+            var pts = given.Where((p, i) => i == 0 || p[0] != given[i - 1][0] || p[1] != given[i - 1][1]).ToList();
             var last = pts.Count - 1;
             for (var i = 0; i < last; i++)
-                if (pts[i][0] != pts[i + 1][0] || pts[i][1] != pts[i + 1][1])
-                    edges.Add(new SEdge(c, i, last, chains[c].Closed, pts[i], pts[i + 1]));
+                edges.Add(new SEdge(c, i, last, chains[c].Closed, pts[i], pts[i + 1]));
         }
         edges = edges.OrderBy(e => e.MinX).ToList();
         var active = new List<SEdge>();

@@ -100,14 +100,12 @@ public static class SMapPlanTexts
     public static IReadOnlyDictionary<string, string> Texts(string tag, IReadOnlyDictionary<string, string>? labels = null)
     {
         Table data = Data.Value;
-        // When the fallback code itself has no row, every word falls through to its own key.
+        // A word the language's row lacks is taken from the fallback row. When the fallback code
+        // itself has no row, such a word falls through to its own key.
+        data.Texts.TryGetValue(data.Fallback, out IReadOnlyDictionary<string, string>? back);
         IReadOnlyDictionary<string, string> row = data.Texts.TryGetValue(Language(tag), out IReadOnlyDictionary<string, string>? found)
             ? found
-            : data.Texts.TryGetValue(data.Fallback, out IReadOnlyDictionary<string, string>? fb)
-                ? fb
-                : new Dictionary<string, string>();
-        // A word the language's row lacks is taken from the fallback row.
-        data.Texts.TryGetValue(data.Fallback, out IReadOnlyDictionary<string, string>? back);
+            : back ?? new Dictionary<string, string>();
         Dictionary<string, string> merged = new(StringComparer.Ordinal);
         // Only keys listed in the table are returned; labels for other keys are ignored.
         foreach (string key in data.Keys)

@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Dratarel.SMap;
 
 namespace Dratarel.SMap.Tests;
@@ -14,7 +15,7 @@ public class SMapGeoTests
     [Fact]
     public void ALineWithARepeatedPositionDoesNotCrossItself()
     {
-        Assert.False(SMapGeo.SelfIntersects(System.Text.Json.Nodes.JsonNode.Parse("""{"type":"LineString","coordinates":[[0,0],[1,0],[1,0],[2,1]]}""")));
-        Assert.True(SMapGeo.SelfIntersects(System.Text.Json.Nodes.JsonNode.Parse("""{"type":"LineString","coordinates":[[0,0],[2,2],[2,0],[0,2]]}""")));
+        Assert.False(SMapGeo.SelfIntersects(JsonNode.Parse("""{"type":"LineString","coordinates":[[0,0],[1,0],[1,0],[2,1]]}""")));
+        Assert.True(SMapGeo.SelfIntersects(JsonNode.Parse("""{"type":"LineString","coordinates":[[0,0],[2,2],[2,0],[0,2]]}""")));
     }
 }

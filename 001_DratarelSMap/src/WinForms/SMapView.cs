@@ -447,7 +447,7 @@ namespace Dratarel.SMap.WinForms
                 // The host's own failures are reported as they are, not wrapped.
                 host.RaiseError(e);
             }
-            catch (Exception e) when (e is not SMapException and not OutOfMemoryException)
+            catch (Exception e) when (e is not OutOfMemoryException)
             {
                 host.RaiseError(new SMapException(SMapErrorKind.WebView,
                     "the web view could not be started: " + e.Message, null, 0, e));

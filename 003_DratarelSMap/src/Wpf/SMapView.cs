@@ -110,7 +110,7 @@ public class SMapView : ContentControl, IDisposable
             // The host's own failures are reported as they are, not wrapped.
             host.RaiseError(ex);
         }
-        catch (Exception ex) when (ex is not SMapException and not OutOfMemoryException)
+        catch (Exception ex) when (ex is not OutOfMemoryException)
         {
             host.RaiseError(new SMapException(SMapErrorKind.WebView,
                 "the web view could not be started: " + ex.Message, null, 0, ex));
