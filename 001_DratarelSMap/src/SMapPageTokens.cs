@@ -16,9 +16,8 @@ namespace Dratarel.SMap;
 /// <summary>
 /// The page's `token' commands asking the API for a bearer: vector tiles, the raster
 /// sources, the icons, and a tile layer hosted on another address - one envelope each
-/// way (notes/smap-push-tiles.md open question 1, which chose no colon-child recursion).
-/// The C# half of Chart's PageToken(s); ReplyAsync's envelope is SMapCommands': three
-/// clients, one envelope (notes/smap-embedded-integration.md).
+/// way. The C# half of Chart's PageToken(s); ReplyAsync's envelope is SMapCommands': three
+/// clients, one envelope.
 /// </summary>
 internal static class SMapPageTokens
 {
@@ -37,8 +36,7 @@ internal static class SMapPageTokens
 		// node cannot also be added to the reply; a missing id goes out as null.
 		var reply = new JsonObject { ["type"] = "token", ["id"] = request["id"]?.DeepClone() };
 		// A layer's own source is a second token endpoint, and not the map's renewing one
-		// - answered once, by the address that set the layer (notes/smap-push-tiles.md,
-		// open question 1).
+		// - answered once, by the address that set the layer.
 		var kind = SMapTileLayersJson.TokenLayer(request);
 		if (kind is not null)
 			try

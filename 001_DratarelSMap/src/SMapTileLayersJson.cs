@@ -16,8 +16,7 @@ using System.Text.Json.Nodes;
 namespace Dratarel.SMap;
 
 /// <summary>
-/// The tile layers writes and events as the page sees them (notes/smap-push-tiles.md,
-/// notes/smap-tile-layers.md). The C# half of Chart's tileLayerCommand, refreshTileLayerCommand,
+/// The tile layers writes and events as the page sees them. The C# half of Chart's tileLayerCommand, refreshTileLayerCommand,
 /// rasterSourceCommand, setTileLayerFilter, iconsCommand, fetchSpriteImages, the `token'
 /// answer and tileEvent's decoding - the transports differ (WebView2 string, WASM
 /// interop, sMap*.js fetch), the envelopes are this one file's job.
@@ -27,7 +26,7 @@ internal static class SMapTileLayersJson
 	/// <summary>
 	/// The addTileLayer command. Tiles is read as written - an https or http address, the API
 	/// asked for a bearer as the key's client, or a generator-prefix address, read through
-	/// Dratarel.Vector.Tiles.SMap (notes/smap-push-tiles.md, claiming open question 9):
+	/// Dratarel.Vector.Tiles.SMap:
 	/// Chart's layers.tsx sameHttpsTiles decides the same thing on the page's scheme only.
 	/// An address of this app's own carries the tokens its ports will honour: the map's
 	/// token when GetToken is set, the layer's own static token otherwise. Kind is taken
@@ -50,7 +49,7 @@ internal static class SMapTileLayersJson
 		// derive the name from, so it throws here.
 		var source = o.SourceLayer ?? (canned is not null ? SMapTileSources.SourceLayer(canned) : null) ?? throw new ArgumentException("sMap: a tile layer of this address needs SourceLayer", nameof(o));
 		// The drawing kind, read from the canned addresses' syntax: the patterns do not say
-		// what each file's features are (notes/smap-tile-layers.md, question 6), and
+		// what each file's features are, and
 		// polygons ride the tile test's own set, the file holding their backing stroke line.
 		var kind = SMapTileSources.DrawKind(o.Kind ?? Kind(o), canned);
 
@@ -102,25 +101,25 @@ internal static class SMapTileLayersJson
 			+ (o.Style is not null ? 1 : 0);
 		if (said > 1) throw new ArgumentException("sMap: a tile layer takes one of Style, Points, Lines or Polygons");
 		// A literal: the page hands its shape to addLayer at its first fold, once the
-		// drawing kind grows from the tiles (notes/smap-tile-layers.md, question 2).
+		// drawing kind grows from the tiles.
 		if (o.Style is not null) return (JsonObject)o.Style.DeepClone();
-		// Item1 is the static style object. Item2 holds the per-feature functions keyed by
+		// Options is the static style object. LayerValues holds the per-feature functions keyed by
 		// property name, and here any entry in it is refused.
 		var native = o.Points is not null ? SMapCommands.PointParts(o.Points, iconUrl, isAppImage)
 			: o.Lines is not null ? SMapCommands.LineParts(o.Lines)
 			: o.Polygons is not null ? SMapCommands.PolygonParts(o.Polygons)
-			: null as (JsonObject, Dictionary<string, Func<JsonObject, JsonNode?>>)?;
-		if (native is not { } ok) return ([]);
+			: null as (JsonObject Options, Dictionary<string, Func<JsonObject, JsonNode?>> LayerValues)?;
+		if (native is not { } parts) return ([]);
 		// The refused names are sorted ordinally so the message lists them in a stable order.
-		if (ok.Item2.Count > 0) throw new ArgumentException("sMap: a tile layer's look is read from the tiles: give values or properties, not functions per feature ("
-			+ string.Join(", ", ok.Item2.Keys.OrderBy(k => k, StringComparer.Ordinal)) + ")");
+		if (parts.LayerValues.Count > 0) throw new ArgumentException("sMap: a tile layer's look is read from the tiles: give values or properties, not functions per feature ("
+			+ string.Join(", ", parts.LayerValues.Keys.OrderBy(k => k, StringComparer.Ordinal)) + ")");
 		// The tiles are the drawing kind the read replaces: a mismatch could not draw, and
 		// the syntax check would catch it in WebView2 only.
 		var drawn = o.Points is not null ? "points" : o.Lines is not null ? "lines" : "polygons";
 		// For example, Kind set to lines with Points given throws with the message "the layer
 		// draws lines, not points".
 		if (drawn != kind) throw new ArgumentException($"sMap: the layer draws {kind}, not {drawn}");
-		return ok.Item1;
+		return parts.Options;
 	}
 
 	/// <summary>The removeTileLayer command.</summary>
@@ -129,7 +128,7 @@ internal static class SMapTileLayersJson
 	/// <summary>
 	/// The setTileLayerFilter command: a card's server-side query (syntax 4's $filter). An
 	/// empty object clears; the page sets it read-to-read, before the reads that move the
-	/// viewport, so their own refresh queries with it (notes/smap-tile-layers.md).
+	/// viewport, so their own refresh queries with it.
 	/// </summary>
 	internal static JsonObject SetFilter(string id, JsonNode filter) =>
 		new() { ["cmd"] = "setTileLayerFilter", ["id"] = id, ["filter"] = filter?.DeepClone() };
@@ -139,8 +138,7 @@ internal static class SMapTileLayersJson
 
 	/// <summary>
 	/// The addRasterSource command: Source is validated, opacity and the zooms carried over
-	/// as the native options read - Source required, opacity and the zooms optional
-	/// (notes/smap-raster-sources.md).
+	/// as the native options read - Source required, opacity and the zooms optional.
 	/// </summary>
 	internal static JsonObject AddRasterSource(string id, SMapRasterSourceOptions o)
 	{
@@ -160,7 +158,7 @@ internal static class SMapTileLayersJson
 
 	/// <summary>
 	/// The addIcons command: the named set, validated, or none; the names read come back
-	/// as the command's answer (notes/smap-tile-layers.md).
+	/// as the command's answer.
 	/// </summary>
 	internal static JsonObject AddIcons(string set)
 	{
@@ -178,7 +176,7 @@ internal static class SMapTileLayersJson
 		: Array.Empty<string>();
 
 	/// <summary>
-	/// A tileEvent message as the page sent it (notes/smap-tile-layers.md): onClick and
+	/// A tileEvent message as the page sent it: onClick and
 	/// onHover one shape, featureId present but nullable, properties possibly null on
 	/// leaving the last feature - then the left flag and an empty properties record.
 	/// </summary>
@@ -201,12 +199,11 @@ internal static class SMapTileLayersJson
 			&& id.GetValueKind() is JsonValueKind.String or JsonValueKind.Number ? (JsonNode)id.DeepClone() : null;
 		// lngLat is read as [longitude, latitude] by position. A short or non-numeric array leaves
 		// that coordinate null.
-		return new(layer, featureId, (JsonObject)p.DeepClone(), fl(m["lngLat"], 0), fl(m["lngLat"], 1));
+		return new(layer, featureId, (JsonObject)p.DeepClone(), NumberAt(m["lngLat"], 0), NumberAt(m["lngLat"], 1));
 	}
 
 	/// <summary>
-	/// The address a request asks the API to vouch for when it is a layer's own, else null
-	/// (notes/smap-push-tiles.md, open question 1).
+	/// The address a request asks the API to vouch for when it is a layer's own, else null.
 	/// </summary>
 	internal static string? TokenLayer(JsonObject request)
 	{
@@ -221,6 +218,6 @@ internal static class SMapTileLayersJson
 	/// Returns element i as a double only when n is an array that long and the element is a JSON
 	/// number; any other case gives null.
 	/// </summary>
-	internal static double? fl(JsonNode? n, int i) =>
+	internal static double? NumberAt(JsonNode? n, int i) =>
 		n is JsonArray a && a.Count > i && a[i] is JsonValue v && v.GetValueKind() is JsonValueKind.Number ? v.GetValue<double>() : null;
 }

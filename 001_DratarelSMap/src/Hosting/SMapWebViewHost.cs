@@ -98,13 +98,13 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     /// </summary>
     private readonly SMapEventRegistry events = NewEvents();
     /// <summary>
-    /// Feature states set through the host, kept so ReplayGaps can set them again on a new page.
-    /// ForgetGaps drops a layer's states when the layer goes.
+    /// Feature states set through the host, kept so ReplayPageState can set them again on a new page.
+    /// ForgetLayer drops a layer's states when the layer goes.
     /// </summary>
     private readonly SMapFeatureStates states = new();
     /// <summary>
     /// Hover, double-click, context-menu and cluster callbacks per layer, built from the layer's
-    /// options by HookGaps or HookMarkers. LayerEvent and ClusterTapped look them up by the layer
+    /// options by HookLayerHandlers or HookMarkers. LayerEvent and ClusterTapped look them up by the layer
     /// named in a page message.
     /// </summary>
     private readonly Dictionary<string, LayerHandlers> layerHandlers = new(StringComparer.Ordinal);
@@ -581,7 +581,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         // The tap handler, the layer callbacks, the feature states and the z-order slot go with
         // the layer, so a new layer under the same id starts without them.
         tapHandlers.Remove(id);
-        ForgetGaps(id);
+        ForgetLayer(id);
         order.Remove(id);
         if (pageReady) Send(SMapCommands.RemoveLayer(id));
     }
@@ -647,7 +647,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         // replaces the stored definition, and a ready page gets the add at once.
         SMapCommands.Literal(def.Collection);
         definitions[def.Id] = def;
-        HookGaps(def);
+        HookLayerHandlers(def);
         order.Add(def.Id, zIndex);
         if (pageReady) Send(Command(def));
     }
@@ -708,7 +708,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         // result id.
         foreach (var entry in log.Entries) Send(entry.Command());
         ReplayNative();
-        ReplayGaps();
+        ReplayPageState();
         ReplayIndoor();
         ReplayReachAreas();
         ReplayRoadAttributes();
@@ -1107,10 +1107,10 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
             case "tileClick" or "tileHover": ReceivedTileEvent(type, message); break;
             case "unavailable":
                 ReceivedUnavailable(message);
-                ReceivedGaps("unavailable", message);
+                ReceivedInteraction("unavailable", message);
                 break;
             case "event" or "search" or "layerEvent" or "searchPick" or "cluster" or "drawing":
-                ReceivedGaps(type, message);
+                ReceivedInteraction(type, message);
                 break;
             case "error":
                 var url = Text(message["url"]);
@@ -1268,7 +1268,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     private void SendCall(string method, params JsonNode[] args)
     {
         // Neither logged nor queued: before the page is ready the call is dropped. State that must
-        // outlive a reload is kept elsewhere, as feature states are kept for ReplayGaps.
+        // outlive a reload is kept elsewhere, as feature states are kept for ReplayPageState.
         if (pageReady) Send(SMapInteropCommands.Call(method, SMapInteropCommands.Args(args)));
     }
 
@@ -1299,22 +1299,22 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
 
     /// <summary>Re-hooked whenever a layer is added - the handlers the page's
     /// layer events are passed to.</summary>
-    private void HookGaps(Definition def)
+    private void HookLayerHandlers(Definition def)
     {
         // Circle layers use their area's polygon options. Only point layers get a cluster
         // callback.
         var polygons = def.Circles?.Area ?? def.Polygons;
-        LayerHandlers gap = null;
+        LayerHandlers handlers = null;
         if (def.Points is { } points)
-            gap = new() { IdProperty = points.IdProperty, Hover = points.OnHover, DoubleClick = points.OnDoubleClick,
+            handlers = new() { IdProperty = points.IdProperty, Hover = points.OnHover, DoubleClick = points.OnDoubleClick,
                 ContextMenu = points.OnContextMenu, Cluster = points.Cluster?.OnTap };
         else if (def.Lines is { } lines)
-            gap = new() { IdProperty = lines.IdProperty, Hover = lines.OnHover, DoubleClick = lines.OnDoubleClick,
+            handlers = new() { IdProperty = lines.IdProperty, Hover = lines.OnHover, DoubleClick = lines.OnDoubleClick,
                 ContextMenu = lines.OnContextMenu };
         else if (polygons is not null)
-            gap = new() { IdProperty = polygons.IdProperty, Hover = polygons.OnHover, DoubleClick = polygons.OnDoubleClick,
+            handlers = new() { IdProperty = polygons.IdProperty, Hover = polygons.OnHover, DoubleClick = polygons.OnDoubleClick,
                 ContextMenu = polygons.OnContextMenu };
-        if (gap is not null) layerHandlers[def.Id] = gap;
+        if (handlers is not null) layerHandlers[def.Id] = handlers;
     }
 
     /// <summary>
@@ -1325,7 +1325,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         IdProperty = o.IdProperty, Hover = o.OnHover, DoubleClick = o.OnDoubleClick, ContextMenu = o.OnContextMenu,
     };
 
-    private void ForgetGaps(string id)
+    private void ForgetLayer(string id)
     {
         // Called when a layer goes, so a later layer under the same id does not inherit its
         // callbacks or states.
@@ -1368,7 +1368,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     internal async Task<bool> SetMaxFpsAsync(int? fps)
     {
         // The cap is stored before the page is asked, so a reload sends it again through
-        // ReplayGaps. Before ready, the result is true only when the normalised cap is 0.
+        // ReplayPageState. Before ready, the result is true only when the normalised cap is 0.
         maxFps = SMapGapCommands.MaxFps(fps);
         if (!pageReady) return maxFps == 0;
         return SMapGapCommands.ReadKept(await AskAsync("setMaxFps", SMapInteropCommands.Args(JsonValue.Create(maxFps))));
@@ -1421,7 +1421,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     /// map with no watcher is not a message at all. </summary>
     private void Listen(SMapEventType type)
     {
-        // Nothing is sent before ready. ReplayGaps calls this again for each listened type once
+        // Nothing is sent before ready. ReplayPageState calls this again for each listened type once
         // the new page is up.
         if (!pageReady) return;
         var name = SMapGapCommands.WebName(type);
@@ -1443,7 +1443,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     private void SendTexts()
     {
         if (!pageReady) return;
-        // The texts follow Language, so SetLanguage and ReplayGaps call this after the language
+        // The texts follow Language, so SetLanguage and ReplayPageState call this after the language
         // changes or the page reloads.
         Send(new JsonObject { ["cmd"] = "native", ["op"] = "setTexts", ["texts"] = SMapSdkTexts.For(Language) });
     }
@@ -1692,7 +1692,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
 
     /// <summary>What the page forgets at every restart: the texts, the frame
     /// cap, the feature states and the events listened to.</summary>
-    private void ReplayGaps()
+    private void ReplayPageState()
     {
         if (pageReady) SendTexts();
         if (maxFps > 0) SendCall("setMaxFps", JsonValue.Create(maxFps));
@@ -1704,7 +1704,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         foreach (var type in events.Listened.ToList()) Listen(type);
     }
 
-    private void ReceivedGaps(string type, JsonObject m)
+    private void ReceivedInteraction(string type, JsonObject m)
     {
         switch (type)
         {
@@ -2197,7 +2197,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         if (!(nativeLayers.Remove(id) | canvasLayers.Remove(id))) return false;
         nativeOrder.Remove(id);
         tapHandlers.Remove(id);     // held per layer whatever kind it turned out to be
-        ForgetGaps(id);
+        ForgetLayer(id);
         SendNow(SMapCommands.RemoveLayer(id));
         return true;
     }

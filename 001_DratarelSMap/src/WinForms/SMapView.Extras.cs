@@ -266,8 +266,8 @@ namespace Dratarel.SMap.WinForms
         {
             private readonly SMapView first, second;
             private readonly double dz;
-            private Guid ta, tb;
-            private bool hasB, stopped;
+            private Guid firstWatch, secondWatch;
+            private bool watchingSecond, stopped;
 
             internal SyncLink(SMapView first, SMapView second, double dz) { this.first = first; this.second = second; this.dz = dz; }
 
@@ -275,7 +275,7 @@ namespace Dratarel.SMap.WinForms
             {
                 // The first watch is set at once so moves on the first map are mirrored even
                 // before both pages are ready.
-                ta = first.host.WatchCamera((lat, lng, z, br, p) => second.host.JumpTo(lat, lng, z + dz, br, p));
+                firstWatch = first.host.WatchCamera((lat, lng, z, br, p) => second.host.JumpTo(lat, lng, z + dz, br, p));
                 try
                 {
                     // Both pages must be ready before the initial camera copy, or the jump would
@@ -285,7 +285,7 @@ namespace Dratarel.SMap.WinForms
                     var cam = await first.host.CameraAsync();
                     // The initial copy makes the second map match the first at link time; it is
                     // skipped if Dispose ran while waiting.
-                    if (cam is { } c && !stopped) second.host.JumpTo(c.Item1, c.Item2, c.Item3 + dz, c.Item4, c.Item5);
+                    if (cam is { } c && !stopped) second.host.JumpTo(c.Lat, c.Lng, c.Zoom + dz, c.Bearing, c.Pitch);
                 }
                 catch (SMapException) { /* a page that never boots never syncs */ }
                 // If disposed during the wait, the reverse watch is never added, so Dispose leaves
@@ -294,17 +294,17 @@ namespace Dratarel.SMap.WinForms
                 // The reverse direction subtracts dz, so a jump from either side maps back to the
                 // same pair of zooms, eg dz 2: first at 10 puts second at 12, and second at 12
                 // gives first 10.
-                tb = second.host.WatchCamera((lat, lng, z, br, p) => first.host.JumpTo(lat, lng, z - dz, br, p));
-                // Set only after tb is assigned, so Dispose never unwatches a default Guid on the
+                secondWatch = second.host.WatchCamera((lat, lng, z, br, p) => first.host.JumpTo(lat, lng, z - dz, br, p));
+                // Set only after secondWatch is assigned, so Dispose never unwatches a default Guid on the
                 // second map.
-                hasB = true;
+                watchingSecond = true;
             }
 
             public void Dispose()
             {
                 stopped = true;
-                first.host.UnwatchCamera(ta);
-                if (hasB) second.host.UnwatchCamera(tb);
+                first.host.UnwatchCamera(firstWatch);
+                if (watchingSecond) second.host.UnwatchCamera(secondWatch);
             }
         }
 
@@ -336,43 +336,43 @@ namespace Dratarel.SMap.WinForms
             SMapPlanPanelOptions panel = null, bool withPanel = true)
         {
             ArgumentNullException.ThrowIfNull(options);
-            var plL = layer ?? new SMapPlanLayerOptions();
-            var opt = options.Plan;
+            var layerOptions = layer ?? new SMapPlanLayerOptions();
+            var seed = options.Plan;
             // The editor gets a copy with Plan cleared, so the plan is loaded once below through
             // SetPlanAsync rather than at construction, and the caller's options stay untouched.
-            var opt3 = options.Copy();
-            opt3.Plan = null;
+            var copy = options.Copy();
+            copy.Plan = null;
             // A missing server URL falls back to the map's own BaseUrl.
-            if (opt3.SmapUrl is null)
-                opt3.SmapUrl = host.Options.BaseUrl;
+            if (copy.SmapUrl is null)
+                copy.SmapUrl = host.Options.BaseUrl;
 
-            var eng = new SMapPlanEditor(opt3);
-            var lay = AttachPlanEditor(eng, plL);
-            SMapPlanPanel pan = null;
+            var editor = new SMapPlanEditor(copy);
+            var attached = AttachPlanEditor(editor, layerOptions);
+            SMapPlanPanel panelView = null;
             string toolId = null;
             if (withPanel)
             {
                 // The panel options are copied before defaults are filled in, so the caller's
                 // object is not changed.
-                var paO = panel?.Copy() ?? new SMapPlanPanelOptions();
-                if (paO.Language == null) paO.Language = MapLanguage;
-                if (paO.Colors == null) paO.Colors = plL.Colors;
-                pan = new SMapPlanPanel(eng, paO);
+                var panelOptions = panel?.Copy() ?? new SMapPlanPanelOptions();
+                if (panelOptions.Language == null) panelOptions.Language = MapLanguage;
+                if (panelOptions.Colors == null) panelOptions.Colors = layerOptions.Colors;
+                panelView = new SMapPlanPanel(editor, panelOptions);
                 // None is not a corner the layout handles, so a panel asking for it is
                 // placed top left instead.
-                PlacePlanPanel(pan, paO.Position == SMapToolPosition.None ? SMapToolPosition.TopLeft : paO.Position,
-                    paO.Width, paO.Height);
-                var wt = paO.ToolId ?? plL.Id + "-editor";
+                PlacePlanPanel(panelView, panelOptions.Position == SMapToolPosition.None ? SMapToolPosition.TopLeft : panelOptions.Position,
+                    panelOptions.Width, panelOptions.Height);
+                var id = panelOptions.ToolId ?? layerOptions.Id + "-editor";
                 // A failed tool registration is reported through Error while the panel stays
                 // placed; toolId stays null so the returned handle owns no tool.
-                try { AddTool(wt, (Control)pan, pan.Model.Title); toolId = wt; }
+                try { AddTool(id, panelView, panelView.Model.Title); toolId = id; }
                 catch (ArgumentException e) { host.RaiseError(new SMapException(SMapErrorKind.InvalidArgument, e.Message, null, 0, e)); }
             }
-            var hld = new SMapPlanEditing(this, eng, lay, pan, toolId);
+            var editing = new SMapPlanEditing(this, editor, attached, panelView, toolId);
             // The plan is loaded after the layer and panel exist so both see the first plan.
-            if (opt is not null)
-                SMapPlanPanelLayout.Act(eng.SetPlanAsync(opt));
-            return hld;
+            if (seed is not null)
+                SMapPlanPanelLayout.Act(editor.SetPlanAsync(seed));
+            return editing;
         }
     }
 }
