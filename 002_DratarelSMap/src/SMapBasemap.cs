@@ -20,13 +20,13 @@ public static class SMapBasemap
     public static string ClassesJson => Json.Value;
 
     /// <summary>The names of the classes in the table.</summary>
-    public static IReadOnlyList<string> Classes => Tbl.Value.Classes.Select(c => c.Name).ToList();
+    public static IReadOnlyList<string> Classes => Loaded.Value.Classes.Select(c => c.Name).ToList();
 
     /// <summary>The layers a class reads over; empty if the class is unknown.</summary>
     public static IReadOnlyList<string> LayersOf(string name)
     {
         // A parent name such as "a" gathers the layers of every "a.x" child as well as its own.
-        return Tbl.Value.Classes
+        return Loaded.Value.Classes
             .Where(c => c.Name == name || Parent(c.Name) == name)
             .SelectMany(c => c.Layers.Select(l => l.Layer))
             .ToList();
@@ -35,7 +35,7 @@ public static class SMapBasemap
     /// <summary>Whether <paramref name="name"/> is a known class, a parent or a child.</summary>
     public static bool IsClass(string name)
     {
-        return Tbl.Value.Classes.Any(c => c.Name == name || Parent(c.Name) == name);
+        return Loaded.Value.Classes.Any(c => c.Name == name || Parent(c.Name) == name);
     }
 
     private static string? Parent(string name)
@@ -170,7 +170,7 @@ public static class SMapBasemap
         if (width is null)
         {
             // A layer with no width set is scaled from 1, so an override of 1.5 writes 1.5.
-            return JsonValue.Create(Round4(1 * factor));
+            return JsonValue.Create(Round4(factor));
         }
 
         if (Number(width) is { } n)
@@ -244,7 +244,7 @@ public static class SMapBasemap
             return result;
         }
 
-        SMapBasemap.Table table = Tbl.Value;
+        SMapBasemap.Table table = Loaded.Value;
         var targets = new List<(IReadOnlyList<(string Layer, string Role)> Layers, Dictionary<string, JsonNode?> Fields)>();
         foreach ((string name, IReadOnlyList<(string Layer, string Role)> classLayers) in table.Classes)
         {
@@ -333,7 +333,7 @@ public static class SMapBasemap
         return paint;
     }
 
-    private static readonly Lazy<Table> Tbl = new(() =>
+    private static readonly Lazy<Table> Loaded = new(() =>
     {
         // The table is parsed once on first use; a malformed resource throws from that first use
         // and every later one.

@@ -1122,13 +1122,13 @@ public static class SMapGeo
     }
 
     sealed record Chain(List<double[]> Pts, bool Closed);
-    sealed class SEdge
+    sealed class SweepEdge
     {
         internal readonly int C, I, N;
         internal readonly bool Closed;
         internal readonly double[] A, B;
         internal readonly double MinX, MaxX;
-        internal SEdge(int c, int i, int n, bool closed, double[] a, double[] b)
+        internal SweepEdge(int c, int i, int n, bool closed, double[] a, double[] b)
         {
             C = c; I = i; N = n; Closed = closed; A = a; B = b;
             MinX = Math.Min(a[0], b[0]); MaxX = Math.Max(a[0], b[0]);
@@ -1136,7 +1136,7 @@ public static class SMapGeo
     }
     static bool Check(List<Chain> chains)
     {
-        var edges = new List<SEdge>();
+        var edges = new List<SweepEdge>();
         for (var c = 0; c < chains.Count; c++)
         {
             var given = chains[c].Pts;
@@ -1145,10 +1145,10 @@ public static class SMapGeo
             var pts = given.Where((p, i) => i == 0 || p[0] != given[i - 1][0] || p[1] != given[i - 1][1]).ToList();
             var last = pts.Count - 1;
             for (var i = 0; i < last; i++)
-                edges.Add(new SEdge(c, i, last, chains[c].Closed, pts[i], pts[i + 1]));
+                edges.Add(new SweepEdge(c, i, last, chains[c].Closed, pts[i], pts[i + 1]));
         }
         edges = edges.OrderBy(e => e.MinX).ToList();
-        var active = new List<SEdge>();
+        var active = new List<SweepEdge>();
         foreach (var e in edges)
         {
             active = active.Where(o => o.MaxX >= e.MinX).ToList();

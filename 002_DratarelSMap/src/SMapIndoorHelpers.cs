@@ -269,14 +269,14 @@ internal static class SMapIndoorJson
 	/// <summary>
 	/// A missing node, or a value that is not a number, such as a string, falls back to d.
 	/// </summary>
-	private static double D(JsonNode v, double d) => v is JsonValue jv && jv.TryGetValue<double>(out var n) ? n : d;
+	private static double Number(JsonNode v, double d) => v is JsonValue jv && jv.TryGetValue<double>(out var n) ? n : d;
 
 	/// <summary>
 	/// The <c>anchor</c> object of a level. Local when it has none.
 	/// </summary>
 	internal static SMapIndoorAnchor Anchor(JsonNode n) => n is not JsonObject a
 		? SMapIndoorAnchor.Local
-		: new(D(a["lat"], 0), D(a["lon"], 0), D(a["rotation_deg"], 0), a["scale"] is null ? 1 : D(a["scale"], 1));
+		: new(Number(a["lat"], 0), Number(a["lon"], 0), Number(a["rotation_deg"], 0), a["scale"] is null ? 1 : Number(a["scale"], 1));
 
 	/// <summary>
 	/// The level of id, ordinal, building, kind and anchor. The kind defaults to indoor.

@@ -220,7 +220,7 @@ public static class SMapPlanDrawing
 		return output;
 	}
 
-	internal static JsonArray P(double[] c)
+	internal static JsonArray Coordinates(double[] c)
 	{
 		var a = new JsonArray();
 		a.Add(c[0]);
@@ -228,13 +228,13 @@ public static class SMapPlanDrawing
 		return a;
 	}
 
-	internal static JsonObject Point(double[] c) => new JsonObject { ["type"] = "Point", ["coordinates"] = P(c) };
+	internal static JsonObject Point(double[] c) => new JsonObject { ["type"] = "Point", ["coordinates"] = Coordinates(c) };
 
 	internal static JsonObject LineString(IEnumerable<double[]> c)
 	{
 		var arr = new JsonArray();
 		foreach (double[] p in c)
-			arr.Add(P(p));
+			arr.Add(Coordinates(p));
 		return new JsonObject { ["type"] = "LineString", ["coordinates"] = arr };
 	}
 }
