@@ -76,9 +76,9 @@ public sealed class SMapFeatureValue<T>
         {
             return value;
         }
-        // A second attempt used only when T is double, letting SMapGapCommands.Num produce the
+        // A second attempt used only when T is double, letting SMapPageJson.Num produce the
         // number.
-        if (raw is JsonValue jn && typeof(T) == typeof(double) && SMapGapCommands.Num(jn) is double n)
+        if (raw is JsonValue jn && typeof(T) == typeof(double) && SMapPageJson.Num(jn) is double n)
         {
             return (T)(object)n;
         }

@@ -52,7 +52,7 @@ public static class SMapPage
             // from the stored bytes.
             var key = Uri.UnescapeDataString(path["/image/".Length..]);
             return images != null && images.TryGetValue(key, out var png)
-                ? new(200, SMapGapCommands.ImageType(png), png) : NotFound();
+                ? new(200, SMapPageJson.ImageType(png), png) : NotFound();
         }
 
         // The root path serves index.html.

@@ -13,7 +13,7 @@ internal static class SMapCommands
 		(JsonObject options, Dictionary<string, Func<JsonObject, JsonNode?>> layerValues) = PointParts(o, iconUrl, isAppImage);
 		// The layer values filled in by PointParts go into Data along with the collection, so the
 		// order is fixed: PointParts must complete before Data is called.
-		return Layer("addPoints", id, SMapGapCommands.Data(collection, layerValues, o.IdProperty, SMapGapCommands.Keys(o)), options);
+		return Layer("addPoints", id, SMapPageJson.Data(collection, layerValues, o.IdProperty, SMapPageJson.Keys(o)), options);
 	}
 
 	internal static (JsonObject Options, Dictionary<string, Func<JsonObject, JsonNode?>> LayerValues) PointParts(SMapPointOptions o, Func<string, string> iconUrl, Func<string, bool>? isAppImage = null)
@@ -62,16 +62,16 @@ internal static class SMapCommands
 		Range(options, o.MinZoom, o.MaxZoom);
 		Slot(options, o.Slot);
 		Dictionary<string, Func<JsonObject, JsonNode?>> layerValues = SMapNativeCommands.LayerValues(o.Tooltip, o.Drag);
-		// Runs last so the gap builder sees every option set above and can add to both the options
+		// Runs last so the page JSON builder sees every option set above and can add to both the options
 		// and the layer values; with no isAppImage given, no icon counts as an app image.
-		SMapGapCommands.Points(o, options, layerValues, isAppImage ?? (_ => false));
+		SMapPageJson.Points(o, options, layerValues, isAppImage ?? (_ => false));
 		return (options, layerValues);
 	}
 
 	internal static JsonObject Lines(string id, JsonObject collection, SMapLineOptions o)
 	{
 		(JsonObject options, Dictionary<string, Func<JsonObject, JsonNode?>> layerValues) = LineParts(o);
-		return Layer("addLines", id, SMapGapCommands.Data(collection, layerValues, o.IdProperty, SMapGapCommands.Keys(o)), options);
+		return Layer("addLines", id, SMapPageJson.Data(collection, layerValues, o.IdProperty, SMapPageJson.Keys(o)), options);
 	}
 
 	internal static (JsonObject Options, Dictionary<string, Func<JsonObject, JsonNode?>> LayerValues) LineParts(SMapLineOptions o)
@@ -99,14 +99,14 @@ internal static class SMapCommands
 		Range(options, o.MinZoom, o.MaxZoom);
 		Slot(options, o.Slot);
 		Dictionary<string, Func<JsonObject, JsonNode?>> layerValues = SMapNativeCommands.LayerValues(o.Tooltip);
-		SMapGapCommands.Lines(o, options, layerValues);
+		SMapPageJson.Lines(o, options, layerValues);
 		return (options, layerValues);
 	}
 
 	internal static JsonObject Polygons(string id, JsonObject collection, SMapPolygonOptions o)
 	{
 		(JsonObject options, Dictionary<string, Func<JsonObject, JsonNode?>> layerValues) = PolygonParts(o);
-		return Layer("addPolygons", id, SMapGapCommands.Data(collection, layerValues, o.IdProperty, SMapGapCommands.Keys(o)), options);
+		return Layer("addPolygons", id, SMapPageJson.Data(collection, layerValues, o.IdProperty, SMapPageJson.Keys(o)), options);
 	}
 
 	internal static (JsonObject Options, Dictionary<string, Func<JsonObject, JsonNode?>> LayerValues) PolygonParts(SMapPolygonOptions o)
@@ -138,7 +138,7 @@ internal static class SMapCommands
 		Range(options, o.MinZoom, o.MaxZoom);
 		Slot(options, o.Slot);
 		Dictionary<string, Func<JsonObject, JsonNode?>> layerValues = SMapNativeCommands.LayerValues(o.Tooltip);
-		SMapGapCommands.Polygons(o, options, layerValues);
+		SMapPageJson.Polygons(o, options, layerValues);
 		return (options, layerValues);
 	}
 

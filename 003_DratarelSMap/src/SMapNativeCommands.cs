@@ -310,11 +310,11 @@ internal static class SMapNativeCommands
         {
             options["tap"] = true;
         }
-        SMapGapCommands.Markers(o, options, values);
+        SMapPageJson.Markers(o, options, values);
         return Native(
             "addCustomMarkers",
             id,
-            SMapGapCommands.Data(collection, values, o.IdProperty, SMapGapCommands.Keys(o)),
+            SMapPageJson.Data(collection, values, o.IdProperty, SMapPageJson.Keys(o)),
             options);
     }
 
@@ -389,7 +389,7 @@ internal static class SMapNativeCommands
             options["idProperty"] = o.IdProperty;
         }
         if (o.MinZoom is { } minZoom) { options["minzoom"] = minZoom; }
-        SMapGapCommands.Style(o.Color, "color", options, values, "");
+        SMapPageJson.Style(o.Color, "color", options, values, "");
         return Native("addModels", id, Computed(collection, values), options);
     }
 
@@ -479,7 +479,7 @@ internal static class SMapNativeCommands
             // command.
             options["features"] = features.DeepClone();
         }
-        SMapGapCommands.Draw(o, options);
+        SMapPageJson.Draw(o, options);
         return options;
     }
 

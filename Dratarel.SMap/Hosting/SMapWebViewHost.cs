@@ -230,7 +230,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     /// </summary>
     private bool googleFromLayers;
     /// <summary>
-    /// Frame cap after SMapGapCommands.MaxFps normalised it. A value of 0 is not sent on replay.
+    /// Frame cap after SMapPageJson.MaxFps normalised it. A value of 0 is not sent on replay.
     /// </summary>
     private int maxFps;
     private SMapBaseImagery imagery;
@@ -656,7 +656,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     {
         // The kind is chosen by the first options present: circles, then points, then lines.
         // Anything else is drawn as polygons, with default polygon options when none were given.
-        if (def.Circles is not null) return SMapGapCommands.Circles(def.Id, def.Collection, def.Circles);
+        if (def.Circles is not null) return SMapPageJson.Circles(def.Id, def.Collection, def.Circles);
         if (def.Points is not null) return SMapCommands.Points(def.Id, def.Collection, def.Points,
             SMapPage.ImageUrl, IsAppImage);
         if (def.Lines is not null) return SMapCommands.Lines(def.Id, def.Collection, def.Lines);
@@ -1281,20 +1281,20 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     {
         // The data for SetData follows the same choice of kind as Command, taking each kind's
         // properties from the parts SMapCommands builds for it.
-        if (def.Circles is not null) return SMapGapCommands.CircleData(def.Collection, def.Circles);
+        if (def.Circles is not null) return SMapPageJson.CircleData(def.Collection, def.Circles);
         if (def.Points is not null)
         {
             var (_, pointProperties) = SMapCommands.PointParts(def.Points, SMapPage.ImageUrl, IsAppImage);
-            return SMapGapCommands.Data(def.Collection, pointProperties, def.Points.IdProperty, SMapGapCommands.Keys(def.Points));
+            return SMapPageJson.Data(def.Collection, pointProperties, def.Points.IdProperty, SMapPageJson.Keys(def.Points));
         }
         if (def.Lines is not null)
         {
             var (_, lineProperties) = SMapCommands.LineParts(def.Lines);
-            return SMapGapCommands.Data(def.Collection, lineProperties, def.Lines.IdProperty, SMapGapCommands.Keys(def.Lines));
+            return SMapPageJson.Data(def.Collection, lineProperties, def.Lines.IdProperty, SMapPageJson.Keys(def.Lines));
         }
         var (_, properties) = SMapCommands.PolygonParts(def.Polygons ?? new());
-        return SMapGapCommands.Data(def.Collection, properties, def.Polygons?.IdProperty,
-            def.Polygons is not null && SMapGapCommands.Keys(def.Polygons));
+        return SMapPageJson.Data(def.Collection, properties, def.Polygons?.IdProperty,
+            def.Polygons is not null && SMapPageJson.Keys(def.Polygons));
     }
 
     /// <summary>Re-hooked whenever a layer is added - the handlers the page's
@@ -1339,7 +1339,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     {
         // The input is cloned, because a JSON node can have only one parent and the caller's node
         // may already have one. The fit is queued like other camera moves.
-        Camera(SMapInteropCommands.Call("fitBounds", SMapInteropCommands.Args(input.DeepClone(), SMapGapCommands.FitOptions(o))));
+        Camera(SMapInteropCommands.Call("fitBounds", SMapInteropCommands.Args(input.DeepClone(), SMapPageJson.FitOptions(o))));
     }
 
     internal void FitLayers(IReadOnlyList<string> ids, SMapFitOptions o)
@@ -1348,13 +1348,13 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         // to ["a"].
         var known = ids.Where(KnowsLayer).Select(i => (JsonNode)JsonValue.Create(i)).ToArray();
         if (known.Length == 0) return;          // none of them there: the camera stays
-        Camera(SMapInteropCommands.Call("fitLayer", SMapInteropCommands.Args(new JsonArray(known), SMapGapCommands.FitOptions(o))));
+        Camera(SMapInteropCommands.Call("fitLayer", SMapInteropCommands.Args(new JsonArray(known), SMapPageJson.FitOptions(o))));
     }
 
-    internal void JumpTo(SMapCameraOptions o) => Camera(SMapInteropCommands.Call("jumpTo", SMapInteropCommands.Args(SMapGapCommands.CameraOptions(o))));
+    internal void JumpTo(SMapCameraOptions o) => Camera(SMapInteropCommands.Call("jumpTo", SMapInteropCommands.Args(SMapPageJson.CameraOptions(o))));
 
     internal void EaseTo(SMapCameraOptions o, TimeSpan duration) =>
-        Camera(SMapInteropCommands.Call("easeTo", SMapInteropCommands.Args(SMapGapCommands.CameraOptions(o, duration))));
+        Camera(SMapInteropCommands.Call("easeTo", SMapInteropCommands.Args(SMapPageJson.CameraOptions(o, duration))));
 
     /// <summary>
     /// The duration goes in milliseconds: a half-second zoom sends 500.
@@ -1369,9 +1369,9 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     {
         // The cap is stored before the page is asked, so a reload sends it again through
         // ReplayPageState. Before ready, the result is true only when the normalised cap is 0.
-        maxFps = SMapGapCommands.MaxFps(fps);
+        maxFps = SMapPageJson.MaxFps(fps);
         if (!pageReady) return maxFps == 0;
-        return SMapGapCommands.ReadKept(await AskAsync("setMaxFps", SMapInteropCommands.Args(JsonValue.Create(maxFps))));
+        return SMapPageJson.ReadKept(await AskAsync("setMaxFps", SMapInteropCommands.Args(JsonValue.Create(maxFps))));
     }
 
     internal async Task<SMapCamera> GetCameraAsync()
@@ -1388,13 +1388,13 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     /// waiting.
     /// </summary>
     internal async Task<SMapBounds> GetBoundsAsync() =>
-        pageReady ? SMapGapCommands.ReadBounds(await AskAsync("getBounds", new JsonArray())) : null;
+        pageReady ? SMapPageJson.ReadBounds(await AskAsync("getBounds", new JsonArray())) : null;
 
     internal async Task<SMapPixel?> ProjectAsync(SMapLatLng position) =>
-        pageReady ? SMapGapCommands.ReadPixel(await AskAsync("project", SMapInteropCommands.Args(SMapGapCommands.LngLat(position)))) : null;
+        pageReady ? SMapPageJson.ReadPixel(await AskAsync("project", SMapInteropCommands.Args(SMapPageJson.LngLat(position)))) : null;
 
     internal async Task<SMapLatLng?> UnprojectAsync(SMapPixel point) =>
-        pageReady ? SMapGapCommands.ReadLngLat(await AskAsync("unproject", SMapInteropCommands.Args(
+        pageReady ? SMapPageJson.ReadLngLat(await AskAsync("unproject", SMapInteropCommands.Args(
             new JsonObject { ["x"] = point.X, ["y"] = point.Y }))) : null;
 
     internal void Resize() => SendCall("resize");
@@ -1424,7 +1424,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         // Nothing is sent before ready. ReplayPageState calls this again for each listened type once
         // the new page is up.
         if (!pageReady) return;
-        var name = SMapGapCommands.WebName(type);
+        var name = SMapPageJson.WebName(type);
         // A type with listeners is sent again with its current prevent flag. A type without
         // listeners is unlistened only if the page was told to listen to it.
         if (events.Has(type))
@@ -1538,7 +1538,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         if (!pageReady) return;
         var command = new JsonObject { ["cmd"] = "native", ["op"] = "moveFeature", ["layer"] = layerId, ["key"] = key,
             ["lng"] = to.Lng, ["lat"] = to.Lat, ["duration"] = Math.Max(0, duration.TotalMilliseconds) };
-        if (SMapGapCommands.Easing(easing) is { } curve) command["easing"] = curve;
+        if (SMapPageJson.Easing(easing) is { } curve) command["easing"] = curve;
         Send(command);
     }
 
@@ -1612,7 +1612,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         ["op"] = "addImage",
         ["image"] = id,
         ["url"] = SMapPage.ImageUrl(id) + "?v=" + imageVersion.ToString(System.Globalization.CultureInfo.InvariantCulture),
-        ["options"] = SMapGapCommands.ImageOptions(appImages[id]),
+        ["options"] = SMapPageJson.ImageOptions(appImages[id]),
     };
 
     internal bool HasImage(string id) => appImages.ContainsKey(id);
@@ -1639,7 +1639,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
 
     /// <summary>A picture of the map, as the page renders it.</summary>
     internal async Task<byte[]> ExportAsync(SMapExportOptions o) =>
-        SMapGapCommands.DataUrlBytes(Text(await AskAsync("toDataURL", SMapInteropCommands.Args(SMapGapCommands.ExportOptions(o)))) ?? throw new SMapException(SMapErrorKind.Script, "the map gave no picture"));
+        SMapPageJson.DataUrlBytes(Text(await AskAsync("toDataURL", SMapInteropCommands.Args(SMapPageJson.ExportOptions(o)))) ?? throw new SMapException(SMapErrorKind.Script, "the map gave no picture"));
 
     internal void AddSearchTool(string id, SMapSearchOptions o, string label, SMapToolPosition position)
     {
@@ -1650,7 +1650,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
             throw new ArgumentException("sMap: a tool the map makes sits in a corner", nameof(position));
         // Kept before the tool is added, so Search and searchPick can find it.
         searchTools[id] = new() { Options = o };
-        AddTool(new(id, label, position) { PageKind = "search", PageOptions = SMapGapCommands.SearchOptions(o) }, null);
+        AddTool(new(id, label, position) { PageKind = "search", PageOptions = SMapPageJson.SearchOptions(o) }, null);
     }
 
     /// <summary>The page asks with what the user has typed; the answer is what
@@ -1667,7 +1667,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
             var found = (await s.Options.Search(text)) ?? Array.Empty<SMapSearchResult>();
             // The results are kept, so a later searchPick index refers to this list.
             s.Last = found.ToList();
-            reply["results"] = SMapGapCommands.SearchResults(s.Last);
+            reply["results"] = SMapPageJson.SearchResults(s.Last);
         }
         catch (Exception e) when (e is not OutOfMemoryException)
         {
@@ -1710,13 +1710,13 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         {
             case "layerEvent": LayerEvent(m); break;
             case "cluster": ClusterTapped(m); break;
-            case "event" when SMapGapCommands.Event(m) is { } e: events.Fire(e); break;
+            case "event" when SMapPageJson.Event(m) is { } e: events.Fire(e); break;
             case "unavailable":
-                events.Fire(SMapGapCommands.Unavailable(m));
+                events.Fire(SMapPageJson.Unavailable(m));
                 break;
             case "drawing" when Text(m["tool"]) is { } drawToolId && drawTools.TryGetValue(drawToolId, out var drawTool)
                 && m["event"] is JsonObject draw:
-                drawTool.Drawing(SMapGapCommands.Drawing(draw));
+                drawTool.Drawing(SMapPageJson.Drawing(draw));
                 break;
             case "search" when Text(m["tool"]) is { } searchToolId:
                 Search(searchToolId, m["request"], Text(m["text"]) ?? "");
@@ -1733,7 +1733,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     {
         var layer = Text(m["layer"]);
         if (layer is null || !layerHandlers.TryGetValue(layer, out var handlers)) return;
-        var (at, point) = SMapGapCommands.Where(m);
+        var (at, point) = SMapPageJson.Where(m);
         var name = Text(m["event"]) ?? "";
         var e = new SMapLayerEvent(name, at, point);
         SMapFeature feature = null;
@@ -1741,7 +1741,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         {
             // The key is the page's __smap_k, else the value of the layer's id property, else the
             // message's id, else an empty string.
-            var key = Text(p["__smap_k"]) ?? (handlers.IdProperty is { } idProperty ? SMapGapCommands.Str(p[idProperty]) : null) ?? Text(m["id"]) ?? "";
+            var key = Text(p["__smap_k"]) ?? (handlers.IdProperty is { } idProperty ? SMapPageJson.Str(p[idProperty]) : null) ?? Text(m["id"]) ?? "";
             feature = new(key, (JsonObject)SMapNativeCommands.Own(p), at ?? new());
         }
         try

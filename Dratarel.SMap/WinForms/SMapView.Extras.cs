@@ -15,7 +15,7 @@ namespace Dratarel.SMap.WinForms
         /// Move the map to cover one or more places.
         /// </summary>
         public void FitBounds(SMapBounds bounds, SMapFitOptions options = null)
-            => host.FitBounds(SMapGapCommands.Fit(bounds ?? throw new ArgumentNullException(nameof(bounds))), options);
+            => host.FitBounds(SMapPageJson.Fit(bounds ?? throw new ArgumentNullException(nameof(bounds))), options);
 
         /// <summary>
         /// Move the map to cover one or more places.
@@ -26,7 +26,7 @@ namespace Dratarel.SMap.WinForms
             // as there are no bounds to fit.
             var list = new List<SMapLatLng>(positions ?? throw new ArgumentNullException(nameof(positions)));
             if (list.Count > 0)
-                host.FitBounds(SMapGapCommands.Fit(list), options);
+                host.FitBounds(SMapPageJson.Fit(list), options);
         }
 
         /// <summary>

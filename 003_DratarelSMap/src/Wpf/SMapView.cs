@@ -370,7 +370,7 @@ public class SMapView : ContentControl, IDisposable
 
     /// <summary>Move the camera so that the bounds fit the view.</summary>
     public void FitBounds(SMapBounds bounds, SMapFitOptions? options = null)
-        => host.FitBounds(SMapGapCommands.Fit(bounds ?? throw new ArgumentNullException(nameof(bounds))), options);
+        => host.FitBounds(SMapPageJson.Fit(bounds ?? throw new ArgumentNullException(nameof(bounds))), options);
 
     /// <summary>Move the camera so that the positions fit the view; nothing happens for none.</summary>
     public void FitBounds(IEnumerable<SMapLatLng> positions, SMapFitOptions? options = null)
@@ -379,7 +379,7 @@ public class SMapView : ContentControl, IDisposable
         // With no positions there are no bounds, so the camera stays where it is.
         List<SMapLatLng> list = (positions ?? throw new ArgumentNullException(nameof(positions))).ToList();
         if (list.Count > 0)
-            host.FitBounds(SMapGapCommands.Fit(list), options);
+            host.FitBounds(SMapPageJson.Fit(list), options);
     }
 
     /// <summary>Move the camera to one position.</summary>

@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace Dratarel.SMap;
 
 // Translates the map's options and values into the JSON the web map reads, and its replies back.
-internal static class SMapGapCommands
+internal static class SMapPageJson
 {
     // The internal property a styled feature's key travels under.
     internal const string KeyProperty = "__smap_k";
