@@ -433,7 +433,7 @@ public sealed class SMapOffline
     internal static void ApplyPatch(string oldDir, string patchTar, string unpackDir, string newDir, string? fromVersion)
     {
         // The patch section of the tile-source settings names the files a patch and a box use.
-        var p = (JsonObject)SMapTileSources.S["patch"]!;
+        var p = (JsonObject)SMapTileSources.Contract["patch"]!;
         // Throws if the settings lack the name asked for.
         string Name(string q) => p[q]!.GetValue<string>();
         IReadOnlyList<string> names;

@@ -1,6 +1,6 @@
 /*
  * Serves a map platform's tile paths and offline patches from a JSON contract embedded as text,
- * parsed once on first use and read through Str, Int and S. The tile helpers check layer ids and
+ * parsed once on first use and read through Str, Int and Contract. The tile helpers check layer ids and
  * composite parts against the contract's patterns, then put them into its path templates. The
  * encoding, refresh and offline query helpers build on the same id check. The patch helpers read a
  * downloaded manifest and the archive's file names, check the archive name, collect the files the
@@ -25,7 +25,7 @@ public static class SMapTileSources
     private static readonly Lazy<JsonObject> SpecNode = new(() => (JsonObject)JsonNode.Parse(
         """{"version":1,"services":{"layerTileJson":"/v1/tiles/layer/{id}","layerTiles":"/v1/tiles/layer/{id}/{z}/{x}/{y}","compositeTileJson":"/v1/tiles/{parts}","compositeTiles":"/v1/tiles/{parts}/{z}/{x}/{y}","rasterSourceTileJson":"/v1/raster-sources/{id}","rasterSourceTiles":"/v1/raster-sources/{id}/{z}/{x}/{y}","iconSet":"/v1/sprites/icons/{set}","offlinePatch":"/v1/offline/patch"},"layerId":{"pattern":"^(b[0-9]+\\.[a-z][a-z0-9_]*(\\.[A-Za-z0-9_-]+)*|op[0-9]+\\.[A-Za-z0-9_-]+)$","maxLength":64},"zoom":{"min":0,"max":16},"drawKinds":["points","lines","polygons"],"kinds":{"regions":"polygons","zones":"polygons","sites":"points","devices":"points","stops":"points","orders":"points"},"composite":{"maxParts":4,"partPattern":"^([a-z0-9][a-z0-9_-]{0,63}|layer:.+)$","layerPrefix":"layer:"},"cluster":{"flag":"cluster","property":"point_count","steps":[14,50,18,500,24,5000,30],"color":"#4f46e5","zoomStep":2},"refresh":{"fastKinds":["stops","orders"],"fastSeconds":10,"seconds":60},"retry":{"status":503,"code":"layer_loading","tries":3,"defaultSeconds":1},"token":{"leadSeconds":60,"query":"token"},"encodings":["mvt","mlt","auto"],"defaultEncoding":"mvt","encodingQuery":"encoding","patch":{"fromQuery":"from","styleHashQuery":"style_hash","upToDateStatus":204,"conflictStatus":409,"conflictCode":"full_required","manifest":"manifest.json","archive":"patch.pmtiles","archiveKey":"archive_file","regionArchive":"region.pmtiles","regionVersion":"archive_version","regionStyleHash":"style_hash","kind":"patch","fromKey":"from_version","toKey":"archive_version","removedKey":"removed","styleHashKey":"style_hash","styleFileKey":"style_file","replaces":["style.json","sprites/","fonts/","layers/"]},"offlineLayers":{"query":"layers","dir":"layers/","suffix":".pmtiles","manifestKey":"layers","max":8},"icons":{"platformSet":"platform","customSet":"custom:","customPrefix":"c-","offlineFile":{"from":":","to":"-"}},"rasterSource":{"pattern":"^(rs_[A-Za-z0-9_-]{1,61}|[a-z0-9][a-z0-9_-]{0,63})$"},"pmtiles":{"headerBytes":127,"rootMax":16384,"leafEntries":4096}}"""));
 
-    internal static JsonObject S => SpecNode.Value;
+    internal static JsonObject Contract => SpecNode.Value;
 
     /// <summary>
     /// Walks the keys from the contract's root; a missing key or a non-string leaf throws rather
@@ -33,7 +33,7 @@ public static class SMapTileSources
     /// </summary>
     internal static string Str(params string[] path)
     {
-        JsonNode n = S;
+        JsonNode n = Contract;
         foreach (var k in path) n = n[k]!;
         return n.GetValue<string>();
     }
@@ -43,7 +43,7 @@ public static class SMapTileSources
     /// </summary>
     internal static int Int(params string[] path)
     {
-        JsonNode n = S;
+        JsonNode n = Contract;
         foreach (var k in path) n = n[k]!;
         return n.GetValue<int>();
     }
@@ -142,7 +142,7 @@ public static class SMapTileSources
             }
         }
 
-        var s = S["services"]!;
+        var s = Contract["services"]!;
         // Example: Tiles("b1.stops") gives "/v1/tiles/layer/b1.stops/{z}/{x}/{y}" and its TileJSON
         // path; the {z}/{x}/{y} placeholders stay in place.
         if (parts.Count == 1)
@@ -167,7 +167,7 @@ public static class SMapTileSources
     /// </summary>
     public static string DrawKind(string kind, string? id = null)
     {
-        JsonObject kinds = (JsonObject)S["kinds"]!;
+        JsonObject kinds = (JsonObject)Contract["kinds"]!;
 
         // With no kind, it is taken from the id's layer part through the kinds map, so id
         // "b1.stops.5" gives "points"; a null id or an unmapped layer part throws.
@@ -180,7 +180,7 @@ public static class SMapTileSources
 
         // A draw kind passes through as it is, and a layer kind maps to its geometry, e.g. "zones"
         // gives "polygons".
-        if (((JsonArray)S["drawKinds"]!).Any(n => n!.GetValue<string>() == kind)) return kind;
+        if (((JsonArray)Contract["drawKinds"]!).Any(n => n!.GetValue<string>() == kind)) return kind;
         if (kinds.TryGetPropertyValue(kind, out var vv) && vv != null) return vv.GetValue<string>();
 
         throw Error($"unknown kind \"{kind}\" (points, lines, polygons or a layer kind)");
@@ -192,7 +192,7 @@ public static class SMapTileSources
         // Null means "mvt". "mlt" and "auto" give "mlt" only when the engine reads it, so ("auto",
         // false) gives "mvt"; an unknown option throws whatever the engine reads.
         string o = option ?? Str("defaultEncoding");
-        if (!((JsonArray)S["encodings"]!).Any(n => n!.GetValue<string>() == o))
+        if (!((JsonArray)Contract["encodings"]!).Any(n => n!.GetValue<string>() == o))
             throw Error("tileEncoding is mvt, mlt or auto");
         return o != "mvt" && engineReadsMlt ? "mlt" : "mvt";
     }
@@ -229,7 +229,7 @@ public static class SMapTileSources
         // Anything that is not an id gets "" and so the slow rate. The match is by prefix, so
         // "b1.stops_late" refreshes every 10 seconds and "b1.regions" every 60.
         var kind = IsLayerId(id) ? id.Split('.')[1] : "";
-        var refresh = (JsonObject)S["refresh"]!;
+        var refresh = (JsonObject)Contract["refresh"]!;
         return ((JsonArray)refresh["fastKinds"]!).Any(k => kind.StartsWith(k!.GetValue<string>(), StringComparison.Ordinal))
             ? refresh["fastSeconds"]!.GetValue<int>()
             : refresh["seconds"]!.GetValue<int>();
@@ -344,7 +344,7 @@ public static class SMapTileSources
     /// <summary>Reads a manifest's own words, and rules out its paths.</summary>
     public static SMapPatchInfo PatchManifest(JsonObject manifest, IEnumerable<string> names)
     {
-        var p = (JsonObject)S["patch"]!;
+        var p = (JsonObject)Contract["patch"]!;
         // This local Str hides the class one and reads single keys under "patch".
         string Str(string k) => p[k]!.GetValue<string>();
 
@@ -379,7 +379,7 @@ public static class SMapTileSources
     /// </summary>
     public static JsonObject PatchedManifest(JsonObject manifest, JsonObject patch, long tiles)
     {
-        var patchKeys = (JsonObject)S["patch"]!;
+        var patchKeys = (JsonObject)Contract["patch"]!;
         // Works on a clone, so the caller's manifest is not changed.
         var next = (JsonObject)manifest.DeepClone();
 
