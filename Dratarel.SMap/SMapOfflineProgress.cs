@@ -17,7 +17,7 @@ public readonly record struct SMapOfflineProgress(string Id, int Part, int Parts
 }
 
 /// <summary>
-/// The event arguments of <see cref="SMapOfflineDownload.DownloadProgress"/>.
+/// The event arguments of <see cref="SMapOffline.Progress"/>.
 /// </summary>
 /// <param name="progress">The progress report.</param>
 public sealed class SMapOfflineProgressEventArgs(SMapOfflineProgress progress) : EventArgs

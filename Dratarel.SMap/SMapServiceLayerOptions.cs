@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace Dratarel.SMap;
 
-/// <summary>Options for SMap.WmtsLayer().</summary>
+/// <summary>Options for SMapView.AddWmtsLayer().</summary>
 public sealed record SMapWmtsLayerOptions
 {
   /// <summary>A WMTS service URL template containing {TileMatrixSet}, {TileMatrix}, {TileRow},
@@ -73,7 +73,7 @@ public sealed record SMapWmtsLayerOptions
   }
 }
 
-/// <summary>Options for SMap.VectorTilesLayer().</summary>
+/// <summary>Options for SMapView.AddVectorTiles().</summary>
 public sealed record SMapVectorTilesOptions
 {
   /// <summary>Tile URL templates ({z}/{x}/{y}) for an MVT service.
@@ -133,7 +133,7 @@ public sealed record SMapVectorTilesOptions
   }
 }
 
-/// <summary>Options for SMap.ArcGisLayer().</summary>
+/// <summary>Options for SMapView.AddArcGisLayer().</summary>
 public sealed record SMapArcGisLayerOptions
 {
   /// <summary>ArcGIS map server URL, e.g. «https://sampleserver6.arcgisonline.com/arcgis/rest/services/

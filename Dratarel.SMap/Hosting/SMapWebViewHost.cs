@@ -530,7 +530,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
     internal void SetData(string id, SMapData data)
     {
         // The id is tried as a renderer-drawn layer, then as a host-defined layer, then as a layer
-        // opened through the call log. Any other id throws UnknownLayer.
+        // opened through the call log. Any other id throws NoLayer.
         if (SetNativeData(id, data)) return;
         if (!definitions.TryGetValue(id, out var def))
         {
@@ -1053,7 +1053,7 @@ internal sealed class SMapWebViewHost : IDisposable, ISMapPlanSurface
         switch (type)
         {
             case "ready":
-                // Renderer is SWebGL when the page reports the "srender" engine, and the default
+                // Renderer is SRender when the page reports the "srender" engine, and the default
                 // otherwise.
                 Renderer = Text(message["engine"]) == "srender" ? SMapRenderer.SRender : default;
                 pageReady = true;

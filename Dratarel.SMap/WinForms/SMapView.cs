@@ -183,7 +183,7 @@ namespace Dratarel.SMap.WinForms
             host.Unsupported += what => Unsupported?.Invoke(this, what);
         }
 
-        /// <summary>Connection configuration (BaseUrl, AccessToken). Read before the page boots.</summary>
+        /// <summary>Connection configuration (BaseUrl, Token). Read before the page boots.</summary>
         public SMapOptions Options { get => host.Options; set => host.Options = value; }
 
         /// <summary>
@@ -237,7 +237,7 @@ namespace Dratarel.SMap.WinForms
         public void SetBuildings3D(bool on, string color = null, double? opacity = null)
             => host.SetBuildings3D(on, color, opacity);
 
-        /// <summary>Register a PNG under a key; layers then use it via IconImage or FillImage.</summary>
+        /// <summary>Register a PNG under a key; layers then use it via Icon.</summary>
         public void RegisterImage(string name, byte[] png) => host.RegisterImage(name, png);
 
         /// <summary>Draw points with the given options; read the result with <see cref="Layers"/>.</summary>
