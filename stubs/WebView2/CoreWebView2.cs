@@ -7,6 +7,7 @@
  * message (tap, drag, draw, token request, error, ...) into WebMessageReceived, and Posted keeps
  * what the host posted back to the page.
  */
+using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -50,7 +51,7 @@ public sealed class CoreWebView2
 {
     private static readonly Regex Run = new(@"^smapBridge\.run\(JSON\.parse\((.*)\)\);$", RegexOptions.Singleline);
     private readonly List<string> filters = [];
-    private readonly Dictionary<string, string> scripts = [];
+    private readonly ConcurrentDictionary<string, string> scripts = new();
     private int nextScript;
 
     internal CoreWebView2(CoreWebView2Environment environment) => Environment = environment;
@@ -89,10 +90,10 @@ public sealed class CoreWebView2
         return Task.FromResult(id);
     }
 
-    public void RemoveScriptToExecuteOnDocumentCreated(string id) => scripts.Remove(id);
+    public void RemoveScriptToExecuteOnDocumentCreated(string id) => scripts.TryRemove(id, out _);
 
-    /// <summary>The scripts that run when a document is created.</summary>
-    public IReadOnlyCollection<string> DocumentScripts => scripts.Values;
+    /// <summary>The scripts that run when a document is created (a host may add them from another thread while a test reads them).</summary>
+    public ICollection<string> DocumentScripts => scripts.Values;
 
     public void Navigate(string uri)
     {
