@@ -151,7 +151,7 @@ public sealed record SMapCircleOptions
  /// Forwarded as the synthesized circle's <c>radius</c> in meters. Accepts a
  /// constant number, a <c>${field}</c> / <c>${day:idx}</c> template that
  /// resolves per feature at render time, or a function evaluated per feature
- /// at <see cref="SMapClient.UpdateFeatures"/> time.
+ /// when the layer's data is sent to the page.
  /// </summary>
  public SMapFeatureValue<double> Radius { get; init; } =
   SMapFeatureValue<double>.FromProperty("radius", 0.0);

@@ -20,12 +20,12 @@ namespace Dratarel.SMap;
 public sealed record SMapMarkerOptions
 {
     /// <summary>
-    /// Per-feature marker template factory for AddMarker / AddMarkers /
-    /// AddMarkerLayer. Projects the feature's JsonObject (Feature.Properties)
-    /// onto the plain <paramref name="template"/> string, with escaping enabled:
+    /// Per-feature marker template factory for AddCustomMarkers. Projects the feature's
+    /// JsonObject (Feature.Properties) onto the plain <paramref name="template"/> string, with
+    /// escaping enabled:
     ///
-    ///   map.AddMarkerLayer(name: "spots", points: p => new SMapMarkerOptions {
-    ///       Html = SMapMarkerOptions.Template("&lt;div class=\"pin\"&gt;{{name}}&lt;/div&gt;") }, ...);
+    ///   map.AddCustomMarkers("spots", data, new SMapMarkerOptions(
+    ///       SMapMarkerOptions.Template("&lt;div class=\"pin\"&gt;{name}&lt;/div&gt;")));
     /// </summary>
     public static Func<JsonObject, string> Template(string template)
         => p => SMapNativeCommands.Fill(template, p, true);
